@@ -36,7 +36,7 @@ public static class ArchiveReader
 			return new ArchiveResult { Path = path, Failure = "unreadable", FailureDetail = e.Message };
 		}
 
-		var files = new List<(string Name, long Length, long Crc32)>();
+		var files = new List<(string Name, long Compressed, long Uncompressed)>();
 		var machines = new Dictionary<string, ushort>(StringComparer.Ordinal);
 		var packages = new List<InfPackage>();
 		try
@@ -44,7 +44,7 @@ public static class ArchiveReader
 			using var zip = ZipFile.OpenRead(path);
 			foreach (var entry in zip.Entries)
 			{
-				files.Add((entry.FullName, entry.Length, entry.Crc32));
+				files.Add((entry.FullName, entry.CompressedLength, entry.Length));
 				if (PeMachine.ReadFromEntry(entry, 4L * 1024 * 1024) is { } machine)
 				{
 					machines[entry.FullName] = machine;
@@ -131,7 +131,7 @@ public static class ArchiveReader
 	}
 
 	/// <summary>The distinct bare names an archive contains.</summary>
-	static HashSet<string> FileNamesIn(List<(string Name, long Length, long Crc32)> files)
+	static HashSet<string> FileNamesIn(List<(string Name, long Compressed, long Uncompressed)> files)
 	{
 		var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 		foreach (var entry in files)
@@ -164,10 +164,10 @@ public static class ArchiveReader
 			foreach (var hardware in package.HardwareIds)
 			{
 				var key = (hardware.InstallSection, hardware.Architecture, hardware.MinOsBuild);
-				if (!package.Requirements.TryGetValue(key, out var section))
+				if (!package.Requirements.TryGetValue(key, out var section) || section.Files.Count == 0)
 				{
 					// No such install section, or no arch section that picked it, or it named no
-					// buildable file at all. The ID is absent from the table.
+					// buildable file at all. The ID has no files in the table.
 					result.Add(new HwidCompleteness(package.InfName, hardware.Hwid, hardware.Kind, hardware.Architecture, hardware.MinOsBuild, Completeness.Unknown, []));
 					continue;
 				}
@@ -215,7 +215,7 @@ public static class ArchiveReader
 
 	public static IReadOnlySet<string> FileNamesInArchive(ArchiveResult archive)
 	{
-		return archive.Files.Select(f => Path.GetFileName(f.Name)).Where(n => n.Length > 0)
+		return archive.Files.Select(f => Path.GetFileName(f.Path)).Where(n => n.Length > 0)
 			.ToHashSet(StringComparer.OrdinalIgnoreCase);
 	}
 
@@ -232,7 +232,7 @@ public static class ArchiveReader
 		{
 			if (usable.Any(c => c.MemberHashes.Contains(hash)))
 			{
-				return new FileSignature(fileName, SignatureStatus.Signed, hash, method);
+				return new FileSignature(fileName, SignatureStatus.SignedAuthenticode, hash, method);
 			}
 		}
 
@@ -338,13 +338,13 @@ public static class ArchiveReader
 			// A compressed copy is ruled on as its logical file, under the catalog's compressed
 			// member name: the name a pack ships is not what the descriptors call it (`CatalogHash.cs`).
 			var signature = usable.Select(c => c.Check(name, content)).OrderBy(s => s.Status).First();
-			if (signature.Status != SignatureStatus.Signed)
+			if (signature.Status != SignatureStatus.SignedAuthenticode)
 			{
 				var expanded = MsCompression.TryExpand(content);
 				if (expanded is not null)
 				{
 					var viaExpanded = usable.Select(c => c.Check(name, expanded)).OrderBy(s => s.Status).First();
-					signature = viaExpanded.Status == SignatureStatus.Signed
+					signature = viaExpanded.Status == SignatureStatus.SignedAuthenticode
 						? viaExpanded with { Method = $"expanded+{viaExpanded.Method}" }
 						: VerifyAgainst(name, expanded, "expanded+windows", ref usable) ?? signature;
 				}

@@ -373,7 +373,7 @@ public sealed partial class DriverCatalog
                 if (MemberHashes.Contains(pe))
                 {
                     // The last field records which form matched, e.g. "pe-SHA256" or "flat-SHA1".
-                    return new FileSignature(fileName, SignatureStatus.Signed, pe, "pe-" + algorithm.Name);
+                    return new FileSignature(fileName, SignatureStatus.SignedAuthenticode, pe, "pe-" + algorithm.Name);
                 }
             }
 
@@ -382,7 +382,7 @@ public sealed partial class DriverCatalog
                 : Convert.ToHexString(SHA1.HashData(content));
             if (MemberHashes.Contains(flat))
             {
-                return new FileSignature(fileName, SignatureStatus.Signed, flat, "flat-" + algorithm.Name);
+                return new FileSignature(fileName, SignatureStatus.SignedAuthenticode, flat, "flat-" + algorithm.Name);
             }
         }
 

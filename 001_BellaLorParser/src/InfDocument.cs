@@ -215,7 +215,7 @@ public sealed class InfDocument
     /// The catalog files the INF declares: <c>CatalogFile</c> and every
     /// <c>CatalogFile.&lt;os&gt;</c> platform-specific entry.
     /// </summary>
-    public IEnumerable<(string os, string name)> DeclaredCatalogs()
+    public IEnumerable<(string Architecture, string Path)> DeclaredCatalogs()
     {
         foreach (string line in Lines("Version"))
         {

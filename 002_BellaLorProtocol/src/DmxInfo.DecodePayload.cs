@@ -106,5 +106,12 @@ public static class DmxInfoDecoder
 	//survives the round trip.
 	private static readonly Encoding Latin1 = Encoding.Latin1;
 
+	/// <summary>The seed each kind of payload is decoded with.</summary>
+	public static class Key
+	{
+		/// <summary>The package descriptor in the <c>CONTENT</c> of a FILE_OK reply.</summary>
+		public const byte PackageDescriptor = DefaultKey;
+	}
+
 	public sealed class DecodeException(string message) : Exception(message);
 }

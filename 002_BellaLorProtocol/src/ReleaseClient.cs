@@ -110,6 +110,8 @@ public sealed class ReleaseClient
                 stall.CancelAfter(NoProgressFor);
             }
 
+            // Closed first, so the size read below counts the bytes still buffered in the stream.
+            await target.DisposeAsync();
             // A file of the wrong size is removed rather than handed on.
             var got = new FileInfo(toPath).Length;
             // An expectedBytes of zero or less turns the size check off.

@@ -78,7 +78,7 @@ public sealed class RevertReportClient
     public async Task<bool> ReportAsync(DriverRevertReport report, CancellationToken ct = default)
     {
         // Nothing is sent without a positive PackageId and a non-blank Hmd5.
-        if (report.PackageId <= 0 || report.Hmd5.Trim().Length == 0)
+        if (report.PackageId <= 0 || string.IsNullOrWhiteSpace(report.Hmd5))
         {
             return false;
         }

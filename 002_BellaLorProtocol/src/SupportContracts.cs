@@ -33,4 +33,5 @@ public enum SupportCategory
     DriverReport,
     Problem,
     Sales,
+    PrivacyRequest,
 }

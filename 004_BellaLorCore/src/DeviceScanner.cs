@@ -135,7 +135,7 @@ public sealed class DeviceScanner
             Description = GetString(set, ref info, NativeMethods.SPDRP_DEVICEDESC),
             FriendlyName = GetString(set, ref info, NativeMethods.SPDRP_FRIENDLYNAME),
             Manufacturer = GetString(set, ref info, NativeMethods.SPDRP_MFG),
-            ClassDescription = GetString(set, ref info, NativeMethods.SPDRP_CLASS),
+            ClassDescription = GetClassDescription(info.ClassGuid),
             ClassDev = GetString(set, ref info, NativeMethods.SPDRP_CLASS),
             ConfigFlags = GetDword(set, ref info, NativeMethods.SPDRP_CONFIGFLAGS),
             HardwareIds = hardwareIds,
@@ -154,11 +154,11 @@ public sealed class DeviceScanner
     }
 
     /// <summary>
-    /// InUse / IsUnknown / IsHidden from the device's ConfigFlags bitmask.
+    /// InUse / IsUnknown from the device's ConfigFlags bitmask, IsHidden from its devnode status.
     /// <list type="bullet">
     ///   <item><c>InUse</c> = cleared CONFIGFLAG_DISABLED | CONFIGFLAG_REINSTALL | CONFIGFLAG_FAILEDINSTALL (0x61)</item>
     ///   <item><c>IsUnknown</c> = <c>CONFIGFLAG_FAILEDINSTALL</c> (0x40) direct bit check</item>
-    ///   <item><c>IsHidden</c> = <c>DN_NO_SHOW_IN_DM</c> (0x40000000) bit check</item>
+    ///   <item><c>IsHidden</c> = <c>DN_NO_SHOW_IN_DM</c> (0x40000000) bit of the status CM_Get_DevNode_Status read</item>
     ///   <item><c>IsPhantom</c> is always false</item>
     /// </list>
     /// </summary>
@@ -169,7 +169,7 @@ public sealed class DeviceScanner
         // IsUnknown false.
         device.InUseNow    = (flags & (CONFIGFLAG_DISABLED | CONFIGFLAG_REINSTALL | CONFIGFLAG_FAILEDINSTALL)) == 0;
         device.IsUnknown   = (flags & CONFIGFLAG_FAILEDINSTALL) != 0;
-        device.IsHidden    = (flags & DN_NO_SHOW_IN_DM) != 0;
+        device.IsHidden    = (device.Status & DN_NO_SHOW_IN_DM) != 0;
         device.IsPhantom   = false;
     }
 
@@ -382,6 +382,15 @@ public sealed class DeviceScanner
 
         var buffer = new char[required];
         return NativeMethods.SetupDiGetDeviceInstanceIdW(set, ref info, buffer, required, out _)
+            ? new string(buffer).TrimEnd('\0')
+            : "";
+    }
+
+    private static string GetClassDescription(Guid classGuid)
+    {
+        // A class description is at most LINE_LEN (256) characters; a device with no setup class has none.
+        var buffer = new char[256];
+        return NativeMethods.SetupDiGetClassDescriptionW(ref classGuid, buffer, (uint)buffer.Length, out _)
             ? new string(buffer).TrimEnd('\0')
             : "";
     }

@@ -124,8 +124,8 @@ public static class PostRestartReporter
     {
         var outcome = result switch
         {
-            InstallResult.DriverNotChanged => UpdateOutcome.RolledBack,
-            InstallResult.PotentialProblem => UpdateOutcome.InstalledButFaulty,
+            InstallResult.RolledBack => UpdateOutcome.RolledBack,
+            InstallResult.InstalledButFaulty => UpdateOutcome.InstalledButFaulty,
             InstallResult.Installed => UpdateOutcome.Installed,
             _ => (UpdateOutcome?)null
         };
@@ -158,7 +158,7 @@ public static class PostRestartReporter
         // Code 22 is allowed through along with 0, so a device with that code is still judged on
         // its version.
         if (device.Problem is not (0 or 22))
-            return InstallResult.PotentialProblem;
+            return InstallResult.InstalledButFaulty;
 
         // No version to compare: trust the problem code
         if (pending.ExpectedVersion.Length == 0 || device.DriverVersion.Length == 0)
@@ -167,7 +167,7 @@ public static class PostRestartReporter
         // Only an older version counts as unchanged; an equal or newer one is accepted as
         // installed.
         if (DriverVersionComparer.Compare(device.DriverVersion, pending.ExpectedVersion) < 0)
-            return InstallResult.DriverNotChanged;
+            return InstallResult.RolledBack;
 
         return InstallResult.Installed;
     }

@@ -1,4 +1,5 @@
 using BellaLor.Elevation;
+using BellaLor.Protocol;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;

@@ -77,7 +77,7 @@ public sealed class SupportRequestStore
                 Category = category,
                 CreatedUtc = createdUtc,
                 UpdatedUtc = createdUtc,
-                State = SupportState.Open,
+                State = SupportState.AwaitingUs,
                 TotalMessages = 1,
                 SeenMessages = 1,
             });
@@ -157,7 +157,7 @@ public sealed class SupportRequestStore
             // Update sets TotalMessages from the server and leaves SeenMessages as is.
             t.TotalMessages++;
             t.SeenMessages = t.TotalMessages;
-            t.State = SupportState.Open;
+            t.State = SupportState.AwaitingUs;
             t.UpdatedUtc = DateTime.UtcNow;
             Save(all);
         }

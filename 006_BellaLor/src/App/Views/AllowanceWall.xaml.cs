@@ -37,16 +37,16 @@ public partial class AllowanceWall : Window
         // are different limits, and the sentence has to say which one has been reached.
         window.HeadlineText.Text = decision.Verdict switch
         {
-            FreeTierVerdict.MonthlyCapReached => Strings.AllowanceWall_MonthUsedUp,
-            FreeTierVerdict.FreeTierProhibited => Strings.AllowanceWall_NoneAllowed,
+            FreeTierVerdict.MonthUsedUp => Strings.AllowanceWall_MonthUsedUp,
+            FreeTierVerdict.NoneAllowed => Strings.AllowanceWall_NoneAllowed,
             _ => Strings.AllowanceWall_TodayUsedUp,
         };
         window.DetailText.Text = decision.Message;
 
         // A wall that allows nothing at all does not count to anything — the fraction would read 0 of 0.
-        if (decision.Verdict == FreeTierVerdict.FreeTierProhibited)
+        if (decision.Verdict == FreeTierVerdict.NoneAllowed)
             window.CountBlock.Visibility = Visibility.Collapsed;
-        else if (decision.Verdict == FreeTierVerdict.MonthlyCapReached)
+        else if (decision.Verdict == FreeTierVerdict.MonthUsedUp)
         {
             window.CountText.Text = string.Format(Strings.AllowanceWall_Fraction, decision.UsedThisMonth, decision.PerMonth);
             window.CountCaption.Text = Strings.AllowanceWall_UsedThisMonth;

@@ -93,7 +93,7 @@ public partial class ContactDialog : Window
 
         // "Answered" only means they wrote in after your last message. A
         // conversation with nothing from you yet is "Waiting" — never "Open".
-        OpenConversationDetail.Text = open.State != SupportState.Answered
+        OpenConversationDetail.Text = open.State != SupportState.AwaitingThem
             ? Strings.ContactDialog_OpenConversationWaiting
             : string.Format(Strings.ContactDialog_OpenConversationAnswered, open.UpdatedUtc.ToLocalTime().ToString("d MMM yyyy", System.Globalization.CultureInfo.CurrentCulture));
 
@@ -136,13 +136,13 @@ public partial class ContactDialog : Window
         ProblemText.Visibility = Visibility.Collapsed;
 
         // Follows the ComboBox item order in the XAML; any other index, including -1, falls back
-        // to Technical.
+        // to Problem.
         var category = CategoryBox.SelectedIndex switch
         {
             1 => SupportCategory.Sales,
-            2 => SupportCategory.Other,
+            2 => SupportCategory.Question,
             3 => SupportCategory.PrivacyRequest,
-            _ => SupportCategory.Technical,
+            _ => SupportCategory.Problem,
         };
         var subject = SubjectBox.Text.Trim();
 

@@ -48,7 +48,7 @@ public partial class LicenceStoreDialog
 		CapText.Text = string.Format(Strings.LicenceStoreDialog_CapUsed, Drivers(run.StillSelected));
 		CapStrip.Visibility = Visibility.Visible;
 
-		AppLog.Info(LogArea.Ui, $"licence list opened after a run: {run.Installed} installed, {run.StillSelected} waiting");
+		AppLog.Info(LogArea.UI, $"licence list opened after a run: {run.Installed} installed, {run.StillSelected} waiting");
 	}
 
 	/// <summary>
@@ -77,14 +77,14 @@ public partial class LicenceStoreDialog
 			return;
 		}
 
-		AppLog.Info(LogArea.Ui, "licence list opening from " + _surface);
+		AppLog.Info(LogArea.UI, "licence list opening from " + _surface);
 		await _model.LoadAsync(_surface);
 		LoadingText.Visibility = Visibility.Collapsed;
 
 		if (_model.IsUnavailable)
 		{
 			UnavailableText.Visibility = Visibility.Visible;
-			AppLog.Warn(LogArea.Ui, "licence list from " + _surface + " has nothing to show - every arm disabled, or the server did not answer");
+			AppLog.Warn(LogArea.UI, "licence list from " + _surface + " has nothing to show - every arm disabled, or the server did not answer");
 			// With no rungs coming, the reserved height is dropped so the notice sits in a compact
 			// ladder.
 			Ladder.MinHeight = 0;
@@ -93,7 +93,7 @@ public partial class LicenceStoreDialog
 
 		Speak();
 		Rungs.ItemsSource = _model.Rungs;
-		AppLog.Info(LogArea.Ui, $"licence list from {_surface} drew {_model.Rungs.Count} rung(s): " + string.Join(", ", System.Linq.Enumerable.Select(_model.Rungs, r => r.Offer.VariantCode + " at " + r.PriceText)));
+		AppLog.Info(LogArea.UI, $"licence list from {_surface} drew {_model.Rungs.Count} rung(s): " + string.Join(", ", System.Linq.Enumerable.Select(_model.Rungs, r => r.Offer.VariantCode + " at " + r.PriceText)));
 	}
 
 	private void Speak()
@@ -132,7 +132,7 @@ public partial class LicenceStoreDialog
 		// empty list still keeps room for the ladder.
 		Ladder.MinHeight = 73 * Math.Max(1, _model.Rungs.Count);
 
-		AppLog.Info(LogArea.Ui, $"licence window state {w.State}, {_model.Rungs.Count} row(s), ends {w.ExpiresUtc?.ToString("yyyy-MM-dd") ?? "never"}");
+		AppLog.Info(LogArea.UI, $"licence window state {w.State}, {_model.Rungs.Count} row(s), ends {w.ExpiresUtc?.ToString("yyyy-MM-dd") ?? "never"}");
 	}
 
 	private void Recentre(object? sender = null, SizeChangedEventArgs? e = null)

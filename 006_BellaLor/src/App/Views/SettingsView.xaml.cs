@@ -105,6 +105,13 @@ public partial class SettingsView : UserControl
     private void SignIn_Click(object sender, RoutedEventArgs e)
     { if (Window.GetWindow(this)?.DataContext is MainViewModel model) model.RequestSignIn(); }
 
+    private void ContactUs_Click(object sender, RoutedEventArgs e)
+    {
+        // The partner's own support page stands in for the form when support is the partner's.
+        if (PartnerDoors.OpenContactInstead()) return;
+        new ContactDialog(new SupportViewModel(Http)) { Owner = Window.GetWindow(this) }.ShowDialog();
+    }
+
     private void ShowUpdateLine()
     {
         var updater = UpdateState.ReadUpdater();
@@ -248,7 +255,7 @@ public partial class SettingsView : UserControl
         var token = AccountStore.LoadEntitlement()?.Token;
         if (string.IsNullOrEmpty(token)) return;       
 
-        var machineId = MachineIdentity.GetOrCreate().Id;
+        var machineId = MachineIdentity.GetOrCreate().ComputerId;
         IReadOnlyList<LicenceSeat> seats;
         try
         {
@@ -364,7 +371,7 @@ public partial class SettingsView : UserControl
         var token = AccountStore.LoadEntitlement()?.Token;
         if (string.IsNullOrEmpty(token)) return;
 
-        var machineId = MachineIdentity.GetOrCreate().Id;
+        var machineId = MachineIdentity.GetOrCreate().ComputerId;
         var theSeat = _seats.FirstOrDefault(s => s.SeatId == seatId);
         var whose = theSeat?.IsThisPc == true ? "THIS PC" : "another PC";    
         var was = theSeat?.SeatName is { Length: > 0 } current ? $"\"{current}\"" : "no name";
@@ -406,7 +413,7 @@ public partial class SettingsView : UserControl
         var token = AccountStore.LoadEntitlement()?.Token;
         if (string.IsNullOrEmpty(token)) return;
 
-        var machineId = MachineIdentity.GetOrCreate().Id;
+        var machineId = MachineIdentity.GetOrCreate().ComputerId;
         // Read from the rows on screen. It is false when the seat is not found there.
         var thisPc = (SeatsList.ItemsSource as System.Collections.Generic.IEnumerable<SeatRow>)
             ?.FirstOrDefault(row => row.SeatId == seatId)?.IsThisPc == true;    

@@ -1,0 +1,10 @@
+namespace BellaLor.Core;
+
+/// <summary>The verdict of a free-tier install check.</summary>
+public enum FreeTierVerdict
+{
+    Allowed,
+    DayUsedUp,
+    MonthUsedUp,
+    NoneAllowed,
+}

@@ -1,0 +1,134 @@
+using System.Security.Cryptography;
+using System.Text.Json;
+using BellaLor.Tests.Support;
+using BellaLor.Updater;
+using BellaLor.Updating;
+
+namespace BellaLor.Tests.Updater;
+
+/// <summary>The updater's jobs, through Program's cycle and Api against a local version server.</summary>
+public sealed class UpdaterJobTests : IDisposable
+{
+    private static readonly TimeSpan Patience = TimeSpan.FromMinutes(3);
+    private readonly TempDir _dir = new();
+    private readonly byte[] _file = RandomNumberGenerator.GetBytes(3000);
+    private readonly List<string> _updaterJson = [];
+    private readonly Program _run;
+
+    public UpdaterJobTests()
+    {
+        VersionServer.Answer(c => c.Response.Abort());
+        // Each snapshot goes through the JSON context, as updater.json holds it.
+        _run = new Program(new Api(), _dir.Path,
+                           s => { _updaterJson.Add(JsonSerializer.Serialize(s, UpdateJson.Default.UpdaterSnapshot)); return true; },
+                           null);
+    }
+
+    public void Dispose() => _dir.Dispose();
+
+    private string Release(string? sha256 = null) =>
+        $$"""{"update":{"version":"1.1.0","fileName":"BellaLor-1.1.0.msi","sha256":"{{sha256 ?? Convert.ToHexString(SHA256.HashData(_file))}}","sizeBytes":3000,"notes":"","aheadOfTheRamp":false,"kind":"app"},"affiliate":null}""";
+
+    private UpdateLineState Line(DateTime requested) =>
+        UpdateLine.Decide(JsonSerializer.Deserialize(_updaterJson[^1], UpdateJson.Default.UpdaterSnapshot),
+                          requested, DateTime.UtcNow, Patience);
+
+    private void ServeRelease(string json) => VersionServer.Answer(c =>
+    {
+        if (c.Request.Url!.AbsolutePath == "/api/v1/version") VersionServer.Json(c, json);
+        else VersionServer.Serve(c, _file);
+    });
+
+    [Fact]
+    public async Task A_check_stages_the_release_it_is_answered_with_and_reads_up_to_date_when_answered_with_nothing()
+    {
+        var requested = DateTime.UtcNow;
+        ServeRelease(Release());
+
+        await _run.CheckAsync("1.0.0", "machine-7");
+
+        Assert.Contains("\"computerId\":\"machine-7\"", VersionServer.To("/api/v1/version").Single().Body);
+        Assert.Equal(_file, File.ReadAllBytes(_dir.File("BellaLor-1.1.0.msi")));
+        Assert.Contains(_updaterJson, j => j.Contains("downloading 1.1.0"));
+        Assert.Equal(UpdateLineState.Ready, Line(requested));
+
+        ServeRelease("""{"update":null}""");
+        await _run.CheckAsync("1.1.0", "machine-7");
+
+        Assert.Equal(UpdateLineState.UpToDate, Line(requested));
+    }
+
+    [Fact]
+    public async Task A_download_stopped_part_way_is_resumed_by_the_next_run()
+    {
+        var requested = DateTime.UtcNow;
+        VersionServer.Answer(c =>
+        {
+            if (c.Request.Url!.AbsolutePath == "/api/v1/version") { VersionServer.Json(c, Release()); return; }
+            if (c.Request.Headers["Range"] != "bytes=0-2999") { c.Response.StatusCode = 503; c.Response.Close(); return; }
+            // A third of the file, then the line goes.
+            c.Response.ContentLength64 = 3000;
+            c.Response.OutputStream.Write(_file, 0, 1000);
+            c.Response.OutputStream.Flush();
+            Thread.Sleep(200);
+            c.Response.Abort();
+        });
+
+        await _run.CheckAsync("1.0.0", "machine-7");
+
+        Assert.Equal(1000, new FileInfo(_dir.File("BellaLor-1.1.0.msi")).Length);
+        Assert.Equal(UpdateLineState.CouldNotDownload, Line(requested));
+
+        ServeRelease(Release());
+        await _run.CheckAsync("1.0.0", "machine-7");
+
+        Assert.Equal("bytes=1000-2999", VersionServer.To("/api/v1/version/download/BellaLor-1.1.0.msi").First().Range);
+        Assert.Equal(_file, File.ReadAllBytes(_dir.File("BellaLor-1.1.0.msi")));
+        Assert.Equal(UpdateLineState.Ready, Line(requested));
+    }
+
+    [Fact]
+    public async Task A_file_whose_SHA256_does_not_match_is_not_staged()
+    {
+        var requested = DateTime.UtcNow;
+        ServeRelease(Release(sha256: new string('0', 64)));
+
+        await _run.CheckAsync("1.0.0", "machine-7");
+
+        Assert.False(File.Exists(_dir.File("BellaLor-1.1.0.msi")));
+        Assert.Equal("", _run.Now.StagedVersion);
+        Assert.Equal(UpdateLineState.CouldNotDownload, Line(requested));
+    }
+
+    [Fact]
+    public async Task The_outcome_is_reported_once_and_the_staged_file_let_go()
+    {
+        ServeRelease(Release());
+        await _run.CheckAsync("1.0.0", "machine-7");
+        var release = JsonSerializer.Deserialize<Api.Answer>(Release())!.Update!;
+
+        await _run.FinishAsync(release, "machine-7", installed: true, "msiexec 0", 0);
+
+        var report = JsonDocument.Parse(VersionServer.To("/api/v1/version/outcome").Single().Body).RootElement;
+        Assert.Equal("installed", report.GetProperty("outcome").GetString());
+        Assert.Equal("1.0.0", report.GetProperty("fromVersion").GetString());
+        Assert.Equal("1.1.0", report.GetProperty("toVersion").GetString());
+        Assert.False(File.Exists(_dir.File("BellaLor-1.1.0.msi")));
+        Assert.Equal("1.1.0", _run.Now.InstalledVersion);
+    }
+
+    [Fact]
+    public async Task A_former_runs_crash_log_is_sent_once()
+    {
+        VersionServer.Answer(c => VersionServer.Json(c, "{}"));
+        File.WriteAllText(_dir.File("crash.log"), "IOException: disk gone\n10:00 started\n");
+
+        await Program.SendFormerCrashAsync(new Api(), _dir.File("crash.log"), "machine-7");
+        await Program.SendFormerCrashAsync(new Api(), _dir.File("crash.log"), "machine-7");
+
+        var crash = JsonDocument.Parse(VersionServer.To("/api/v1/crash").Single().Body).RootElement;
+        Assert.Equal("IOException: disk gone", crash.GetProperty("reason").GetString());
+        Assert.Equal("10:00 started\n", crash.GetProperty("text").GetString());
+        Assert.False(File.Exists(_dir.File("crash.log")));
+    }
+}
