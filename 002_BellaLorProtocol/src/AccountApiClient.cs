@@ -56,7 +56,7 @@ public sealed class AccountApiClient
             using var response = await PostAsync("api/v1/account/code/redeem", new { code, computerId, email }, token, ct).ConfigureAwait(false);
             var answer = await ReadAsync<ProblemDto>(response, ct).ConfigureAwait(false);
             if (response.IsSuccessStatusCode && answer is not null && string.IsNullOrEmpty(answer.Problem))
-                return new RedeemResult(null!, answer.Affiliate ?? "");
+                return new RedeemResult(null, answer.Affiliate ?? "");
             return new RedeemResult(answer?.Problem is { Length: > 0 } problem ? problem : Strings.Api_CodeNotAccepted, "");
         }
         catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException)

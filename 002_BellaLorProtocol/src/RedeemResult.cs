@@ -1,4 +1,4 @@
 namespace BellaLor.Protocol;
 
 /// <summary>What redeeming a Pro key came to.</summary>
-public sealed record RedeemResult(string Problem, string Affiliate);
+public sealed record RedeemResult(string? Problem, string Affiliate);

@@ -1,15 +1,11 @@
 namespace BellaLor.Core;
 
 /// <summary>
-/// Whether this is a build for the makers' own use. Fixed when the build is made - set in a debug build only - and never read
-/// from anything an end user can change, since it opens the free-tier overrides (<see cref="FreeTierLimit.ReadOverride"/>).
+/// Whether this is a build for the makers' own use. It is never read from anything a user can change,
+/// since it opens the free-tier overrides (<see cref="FreeTierLimit.ReadOverride"/>), and no build made
+/// from this tree sets it: the free-tier allowance stays in force in every build.
 /// </summary>
 public static class DebugFlag
 {
-    public static bool IsSet =>
-#if DEBUG
-        true;
-#else
-        false;
-#endif
+    public static bool IsSet => false;
 }

@@ -28,6 +28,9 @@ public partial class App : Application
     private static readonly HttpClient Http = new();
 
     private ElevatedBroker? _broker;
+
+    /// <summary>The one helper of this run; the Drivers tab installs through it.</summary>
+    internal ElevatedBroker? Broker => _broker;
     private TrayPresence? _tray;
     private DispatcherTimer? _snapshotTimer;
 

@@ -18,25 +18,38 @@ internal static class Log
     private static readonly object Gate = new();
     private static bool _begun;
 
+    /// <summary>Starts the run's log afresh, so the file holds this run only.</summary>
+    internal static void Begin()
+    {
+        lock (Gate)
+        {
+            try
+            {
+                Directory.CreateDirectory(UpdatePaths.UpdaterHome);
+                File.WriteAllText(RunFile, "");
+                _begun = true;
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+            {
+                // A log that cannot be written leaves the console alone to tell.
+            }
+        }
+    }
+
     internal static void Say(string line)
     {
         line = $"{DateTime.UtcNow:yyyy-MM-dd HH:mm:ss} {line}";
         lock (Gate)
         {
             Console.WriteLine(line);
+            if (!_begun)
+                return;
             try
             {
-                Directory.CreateDirectory(UpdatePaths.UpdaterHome);
-                // The first line of a run starts the file afresh, so it holds this run only.
-                if (_begun)
-                    File.AppendAllText(RunFile, line + Environment.NewLine);
-                else
-                    File.WriteAllText(RunFile, line + Environment.NewLine);
-                _begun = true;
+                File.AppendAllText(RunFile, line + Environment.NewLine);
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             {
-                // A log that cannot be written leaves the console alone to tell.
             }
         }
     }

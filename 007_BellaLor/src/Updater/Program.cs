@@ -50,6 +50,7 @@ internal sealed class Program
     {
         try
         {
+            Log.Begin();
             var api = new Api();
             await SendFormerCrashAsync(api, Log.CrashFile, MachineId());
 

@@ -14,8 +14,9 @@ public sealed class LocalData : IDisposable
 
     public LocalData()
     {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_dir.Path, "data"));
-        Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", Path.Combine(_dir.Path, "documents"));
+        // The folders must exist: GetFolderPath answers "" for one that does not.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(_dir.File("data")).FullName);
+        Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", Directory.CreateDirectory(_dir.File("documents")).FullName);
     }
 
     public void Dispose()

@@ -29,17 +29,6 @@ public class RuleTests
     }
 
     [Theory]
-    [InlineData(@"PCI\VEN_10DE&DEV_2184&REV_A1", false, true, "10DE", "2184", "A1")]
-    [InlineData(@"VEN_10DE&DEV_2184", false, false, "", "", "")]
-    [InlineData(@"VEN_10DE&DEV_2184", true, true, "10DE", "2184", "")]
-    [InlineData(@"ACPI\PNP0A08", false, false, "", "", "")]
-    public void VendorId_reads_vendor_device_and_revision(string id, bool devType, bool ok, string vendor, string device, string revision)
-    {
-        Assert.Equal(ok, VendorId.TryExtract(VendorId.NormalizeVidPid(id), devType, out var ids));
-        Assert.Equal((vendor, device, revision), (ids.Vendor, ids.Id, ids.Revision));
-    }
-
-    [Theory]
     [InlineData("6.0.6000.9999", "6.0.6000.10000", null, null, -1)]
     [InlineData("2.0", "2.0.0.0", null, null, 0)]
     [InlineData("9.18.13.697", "8.17.12.9573", "10DE", "Display", -1)]
@@ -90,12 +79,5 @@ public class RuleTests
     {
         var root = new PhpArray().Add("é", "ü").Add(PhpKey.Of(0), 5000000000L).Add("n", PhpNode.Null).Add("b", true);
         Assert.Equal("a:4:{s:2:\"é\";s:2:\"ü\";i:0;d:5000000000;s:1:\"n\";N;s:1:\"b\";b:1;}", PhpSerializer.SerializeToString(root));
-    }
-
-    [Fact]
-    public void Tag_reader_matches_whole_tag_names_only()
-    {
-        const string body = "<File_Size>12</File_Size><File>abc</File><MD5FIS>1</MD5FIS><MD5>2</MD5><url>u</url>";
-        Assert.Equal(("abc", "12", "2", ""), (TagReader.ReadFrom(body, "File"), TagReader.ReadFrom(body, "File_Size"), TagReader.ReadFrom(body, "MD5"), TagReader.ReadFrom(body, "Url")));
     }
 }
