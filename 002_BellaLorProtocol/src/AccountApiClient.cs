@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
@@ -131,6 +132,57 @@ public sealed class AccountApiClient
         catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException)
         {
             return Strings.Api_Offline;
+        }
+    }
+
+    /// <summary>
+    /// Signs the account in on this computer. Ok carries the account with its session token;
+    /// Rejected is the server saying no (401/403); NetworkError is no answer at all; any other
+    /// answer, a 2xx without a token included, is Unavailable.
+    /// </summary>
+    public async Task<AccountApiOutcome> SignInAsync(string email, string password, string computerId, CancellationToken ct = default)
+    {
+        try
+        {
+            using var response = await PostAsync("api/v1/account/signin", new { email, password, computerId }, null, ct).ConfigureAwait(false);
+            if (response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
+            {
+                var refusal = await ReadAsync<ProblemDto>(response, ct).ConfigureAwait(false);
+                return new AccountApiOutcome(AccountApiResult.Rejected, new AccountEntitlement(),
+                    refusal?.Problem is { Length: > 0 } problem ? problem : Strings.Api_SignInRejected);
+            }
+            var account = response.IsSuccessStatusCode ? await ReadAsync<AccountEntitlement>(response, ct).ConfigureAwait(false) : null;
+            // A token that never runs out cannot be kept (AccountStore drops it), so it counts as no token.
+            if (account is not { Token.Length: > 0, TokenExpiresUtc: not null })
+                return new AccountApiOutcome(AccountApiResult.Unavailable, new AccountEntitlement(), Strings.Api_SignInUnavailable);
+            return new AccountApiOutcome(AccountApiResult.Ok, account,
+                !account.IsPro ? Strings.Api_SignedInFree
+                : account.ProUntil is { } until && !account.ProForever ? string.Format(Strings.Api_SignedInProUntil, until.ToString("d MMM yyyy"))
+                : Strings.Api_SignedInPro);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException)
+        {
+            return new AccountApiOutcome(AccountApiResult.NetworkError, new AccountEntitlement(), Strings.Api_Offline);
+        }
+    }
+
+    /// <summary>
+    /// Whether the session token is still honoured: Valid with the account as the server has it
+    /// now, Rejected on 401/403 (sign out), else Unreachable (keep what is stored).
+    /// </summary>
+    public async Task<SessionCheck> CheckSessionAsync(string token, string computerId, CancellationToken ct = default)
+    {
+        try
+        {
+            using var response = await PostAsync("api/v1/account/session", new { computerId }, token, ct).ConfigureAwait(false);
+            if (response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
+                return new SessionCheck(SessionState.Rejected, new AccountEntitlement());
+            var account = response.IsSuccessStatusCode ? await ReadAsync<AccountEntitlement>(response, ct).ConfigureAwait(false) : null;
+            return new SessionCheck(account is null ? SessionState.Unreachable : SessionState.Valid, account ?? new AccountEntitlement());
+        }
+        catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException)
+        {
+            return new SessionCheck(SessionState.Unreachable, new AccountEntitlement());
         }
     }
 

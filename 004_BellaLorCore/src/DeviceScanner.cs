@@ -150,6 +150,7 @@ public sealed class DeviceScanner
         // DevInst is the devnode handle the CM_* call takes.
         ApplyStatus(device, info.DevInst);
         ApplyConfigFlags(device);
+        ApplyIdFields(device);
         return device;
     }
 

@@ -357,6 +357,27 @@ app.MapPost("dwl/pro_real_download6.php", async (HttpRequest request) =>
 
 // ---- Account: the licence server knows no code and billing holds no payment ---------------
 
+// Sign-in checks the address and password against data/accounts.json; the token is kept in data/records, so the session call knows it.
+app.MapPost("api/v1/account/signin", async (HttpRequest request) =>
+{
+    if (await BodyAsync(request) is not { } body || Text(body, "computerId").Length == 0) return Refused(400, "computerId missing");
+    var md5 = Convert.ToHexStringLower(MD5.HashData(Encoding.UTF8.GetBytes(Text(body, "password"))));
+    if (AccountOf(Text(body, "email"), md5) is not { } account) return Refused(401, "That e-mail address and password don't match an account.");
+    var session = new JsonObject
+    {
+        ["email"] = Text(account, "email"), ["computerId"] = Text(body, "computerId"),
+        ["token"] = "t-" + Guid.NewGuid().ToString("N"), ["tokenExpiresUtc"] = DateTime.UtcNow.AddDays(30).ToString("O"),
+    };
+    records.Append("account-signin", session);
+    return Results.Json(SignedIn(session));
+});
+
+app.MapPost("api/v1/account/session", (HttpRequest request) =>
+    records.Read("account-signin").FirstOrDefault(s => Text(s, "token") == Bearer(request)
+        && DateTime.Parse(Text(s, "tokenExpiresUtc"), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind) > DateTime.UtcNow) is { } session
+        ? Results.Json(SignedIn(session))
+        : Refused(401, "Sign in again."));
+
 app.MapPost("api/v1/account/code/inspect", async (HttpRequest request) =>
 {
     if (await BodyAsync(request) is not { } body) return Bad("body is not a JSON object");
@@ -577,10 +598,19 @@ Dictionary<long, (int Ok, int Failed, int Attempts)> Reliability() =>
             g.Count(r => Number(r, "result") is 1 or 2 or 3),
             g.Count()));
 
-JsonObject? Account(IFormCollection form) =>
+JsonObject? Account(IFormCollection form) => AccountOf(form["email"].ToString(), form["md5pass"].ToString());
+
+JsonObject? AccountOf(string email, string passwordMd5) =>
     accounts.FirstOrDefault(a =>
-        Text(a, "email").Equals(form["email"].ToString(), StringComparison.OrdinalIgnoreCase)
-        && Text(a, "passwordMd5").Equals(form["md5pass"].ToString(), StringComparison.OrdinalIgnoreCase));
+        Text(a, "email").Equals(email, StringComparison.OrdinalIgnoreCase)
+        && Text(a, "passwordMd5").Equals(passwordMd5, StringComparison.OrdinalIgnoreCase));
+
+// A signed-in account as the client reads it (AccountEntitlement): free, since billing holds no payment.
+static JsonObject SignedIn(JsonObject session) => new()
+{
+    ["email"] = Text(session, "email"), ["isPro"] = false, ["proUntil"] = null, ["proForever"] = false, ["maxPcs"] = 0,
+    ["token"] = Text(session, "token"), ["tokenExpiresUtc"] = Text(session, "tokenExpiresUtc"),
+};
 
 // An unknown account answers IDU 0, which the client reads as refused; no account is Pro.
 string UserTags(JsonObject? account) =>

@@ -77,8 +77,10 @@ public partial class MainViewModel
             var architecture = OsVersion.Architecture;
             Finish(step++, Strings.Scan_DonePrepared);
 
+            // The catalogue client reads no setting of its own; it is pointed like the other v1 clients.
             Begin(step);
-            var matches = await new CatalogueApiClient(Http).MatchAsync(devices, osMajor, osMinor, osBuild, architecture);
+            var matches = await new CatalogueApiClient(Http, Environment.GetEnvironmentVariable("DMX_API_URL"))
+                .MatchAsync(devices, osMajor, osMinor, osBuild, architecture);
             Finish(step++, matches is null ? Strings.Scan_DoneDatabaseUnreachable : Strings.Scan_DoneReceived);
 
             Begin(step);
@@ -439,6 +441,28 @@ public partial class MainViewModel
             history.RecordOutcome(row.Device.Hmd5, match.Version, UpdateOutcome.Failed, response.Detail ?? response.Message);
             _ = InstallReporter.ReportAsync(Http, match.PackageId, row.HardwareId, InstallResult.Failed,
                 response.ErrorCode, offer: offered, foundVersion: response.FoundVersion);
+            _ = new FailureReportClient(Http).SendAsync(new InstallFailureReport
+            {
+                PackageId = match.PackageId,
+                Hwid = row.HardwareId,
+                DeviceName = row.Name,
+                Manufacturer = row.Manufacturer,
+                InstalledVersion = row.InstalledVersion,
+                OfferedVersion = match.Version,
+                ErrorCode = response.ErrorCode,
+                Message = response.Message,
+                InfName = response.InfName ?? "",
+                Detail = response.Detail ?? "",
+                ArchiveName = Path.GetFileName(path),
+                ArchiveBytes = new FileInfo(path).Length,
+                AppLogTail = AppLog.Tail(16 * 1024),
+                ComputerId = MachineIdentity.StableComputerId,
+                OsBuild = OsVersion.Build,
+                OsMajor = OsVersion.Major,
+                OsMinor = OsVersion.Minor,
+                Architecture = OsVersion.Architecture,
+                ClientVersion = InstallReporter.ClientVersion,
+            });
             return UpdateOutcome.Failed;
         }
 

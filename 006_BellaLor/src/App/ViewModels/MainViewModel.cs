@@ -75,10 +75,27 @@ public partial class MainViewModel : ObservableObject
         if (account.ShowDialog() == true) NotifyAccountChanged();
     }
 
-    /// <summary>Asks the server for this PC's licence again and keeps what it says.</summary>
+    /// <summary>Checks the stored sign-in, then asks the server for this PC's licence again and keeps what it says.</summary>
     public async Task RefreshAccountAsync()
     {
-        var licence = await new AccountApiClient(Http).LicenceAsync(MachineIdentity.StableComputerId, AccountStore.LoadEntitlement()?.Token);
+        var client = new AccountApiClient(Http);
+        if (AccountStore.LoadEntitlement() is { Token.Length: > 0 } stored)
+        {
+            var session = await client.CheckSessionAsync(stored.Token, MachineIdentity.StableComputerId);
+            // Unreachable keeps what is stored: only the server's own no signs the account out.
+            if (session.State == SessionState.Valid)
+            {
+                var account = session.Account;
+                AccountStore.SaveEntitlement(account.Token is { Length: > 0 } token ? token : stored.Token,
+                    account.TokenExpiresUtc ?? stored.TokenExpiresUtc, account.ProUntil, account.MaxPcs, account.ProForever);
+            }
+            else if (session.ShouldSignOut)
+            {
+                AppLog.Info(LogArea.Account, "the server no longer honours the session; the account's reply is forgotten");
+                AccountStore.ForgetEntitlement();
+            }
+        }
+        var licence = await client.LicenceAsync(MachineIdentity.StableComputerId, AccountStore.LoadEntitlement()?.Token);
         // Null is no licence or no answer, which cannot be told apart: the licence last stored stays.
         if (licence is not null)
         {

@@ -40,6 +40,23 @@ public sealed class SupportViewModel
     /// <summary>The newest conversation filed from this PC that is not closed, or null.</summary>
     public TrackedRequest? OpenConversation => _store.All().FirstOrDefault(r => r.State != SupportState.Closed);
 
+    /// <summary>
+    /// Reads the conversations filed from this PC back from the server, so <see cref="OpenConversation"/>
+    /// shows whether they were answered or closed. Offline keeps what is stored.
+    /// </summary>
+    public async Task RefreshAsync()
+    {
+        var ids = _store.All().Select(r => r.Id).ToList();
+        if (ids.Count == 0) return;
+        var threads = await _client.ThreadsAsync(ids);
+        if (threads is null)
+        {
+            AppLog.Info(LogArea.Support, "could not read the conversations back; the stored ones stay");
+            return;
+        }
+        foreach (var thread in threads) _store.Update(thread);
+    }
+
     /// <summary>The details that would go with the message, each shown before it is sent.</summary>
     public IReadOnlyList<BundleItemViewModel> CollectBundle() =>
         SupportBundle.Collect(history: UpdateHistory.Load()).Select(item => new BundleItemViewModel(item)).ToList();

@@ -37,33 +37,24 @@ public partial class ActivateDialog : Window
         Show(Strings.Common_CheckingWithTheServer, error: false);
         try
         {
-            var (computerId, hardwareId) = MachineIdentity.GetOrCreate();
-            var outcome = await new AccountClient(Http).VerifyAsync(new ClientIdentity
-            {
-                ComputerId = computerId,
-                FirstSerial = hardwareId,
-                Hcid = hardwareId,
-                Email = email,
-                Password = password,
-                Version = BuildInfo.Version,
-                Affiliate = MachineIdentity.Affiliate,
-                Country = HomeLocation.Country ?? "",
-                Language = BellaLor.App.Language.AppLanguage,
-            });
+            var (computerId, _) = MachineIdentity.GetOrCreate();
+            var outcome = await new AccountApiClient(Http).SignInAsync(email, password, computerId);
 
             switch (outcome.Result)
             {
-                case SignInResult.Ok:
+                case AccountApiResult.Ok:
                     // Only the password's hash is kept (see AccountStore.Save).
                     AccountStore.Save(email, password);
-                    AppLog.Info(LogArea.Account, $"signed in as {AppLog.Masked(email)} ({(outcome.User?.IsPro == true ? "Pro" : "free")} account)");
+                    var account = outcome.Account;
+                    AccountStore.SaveEntitlement(account.Token, account.TokenExpiresUtc.GetValueOrDefault(), account.ProUntil, account.MaxPcs, account.ProForever);
+                    AppLog.Info(LogArea.Account, $"signed in as {AppLog.Masked(email)} ({(account.IsPro ? "Pro" : "free")} account)");
                     DialogResult = true;
                     return;
-                case SignInResult.Rejected:
+                case AccountApiResult.Rejected:
                     AppLog.Info(LogArea.Account, "the sign-in was refused");
                     Show(Strings.Api_SignInRejected);
                     return;
-                case SignInResult.NetworkError:
+                case AccountApiResult.NetworkError:
                     AppLog.Warn(LogArea.Account, "could not sign in: " + outcome.Message);
                     Show(Strings.Api_Offline);
                     return;

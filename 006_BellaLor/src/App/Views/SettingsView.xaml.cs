@@ -105,11 +105,14 @@ public partial class SettingsView : UserControl
     private void SignIn_Click(object sender, RoutedEventArgs e)
     { if (Window.GetWindow(this)?.DataContext is MainViewModel model) model.RequestSignIn(); }
 
-    private void ContactUs_Click(object sender, RoutedEventArgs e)
+    private async void ContactUs_Click(object sender, RoutedEventArgs e)
     {
         // The partner's own support page stands in for the form when support is the partner's.
         if (PartnerDoors.OpenContactInstead()) return;
-        new ContactDialog(new SupportViewModel(Http)) { Owner = Window.GetWindow(this) }.ShowDialog();
+        var support = new SupportViewModel(Http);
+        // The open conversation is shown as the server has it now (answered, closed).
+        await support.RefreshAsync();
+        new ContactDialog(support) { Owner = Window.GetWindow(this) }.ShowDialog();
     }
 
     private void ShowUpdateLine()
