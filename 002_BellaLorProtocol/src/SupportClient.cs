@@ -32,7 +32,7 @@ public sealed class SupportClient
     }
 
     /// <summary>The support session the server handed this process; null until a message went.</summary>
-    public static string? Session { get; set; }
+    private static string? Session { get; set; }
 
     /// <summary>Puts the support session on the request, when there is one.</summary>
     public static void AddSession(HttpRequestMessage request)

@@ -9,19 +9,14 @@ namespace BellaLor.Core;
 /// </summary>
 public static class AppLog
 {
-    /// <summary>Past this size the log is moved aside to app.old.log and a new one begun, so it cannot grow without end.</summary>
-    private const long MaxBytes = 4L * 1024 * 1024;
-
     // Serialises writes and reads within this process.
     private static readonly object Gate = new();
 
     // UTF-8 without a byte order mark, so the file is lines from its first byte on.
     private static readonly UTF8Encoding NoMark = new(false);
 
-    public static string FilePath => Path.Combine(
+    private static string FilePath => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BellaLor.Net", "app.log");
-
-    private static string OldPath => Path.ChangeExtension(FilePath, ".old.log");
 
     /// <summary>The version of the program writing the log.</summary>
     public static string Version => BuildInfo.Version;
@@ -42,8 +37,6 @@ public static class AppLog
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
-                if (new FileInfo(FilePath) is { Exists: true, Length: > MaxBytes })
-                    File.Move(FilePath, OldPath, overwrite: true);
                 File.AppendAllText(FilePath, line, NoMark);
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
@@ -51,18 +44,16 @@ public static class AppLog
     }
 
     /// <summary>
-    /// The last <paramref name="maxBytes"/> of the log, the moved-aside part first when the current one is shorter; a line cut by
-    /// the limit is left out whole. Empty when there is no log.
+    /// The last <paramref name="maxBytes"/> of the log; a line cut by the limit is left out whole. Empty when there is no log.
     /// </summary>
     public static string Tail(int maxBytes)
     {
         lock (Gate)
         {
-            var current = ReadEnd(FilePath, maxBytes);
-            var older = current.Length < maxBytes ? ReadEnd(OldPath, maxBytes - current.Length) : [];
-            var text = Encoding.UTF8.GetString([.. older, .. current]);
+            var end = ReadEnd(FilePath, maxBytes);
+            var text = Encoding.UTF8.GetString(end);
             // Reaching the limit means the first line may have been cut: it starts after the first line break.
-            if (older.Length + current.Length >= maxBytes && text.IndexOf('\n') is var cut and >= 0)
+            if (end.Length >= maxBytes && text.IndexOf('\n') is var cut and >= 0)
                 text = text[(cut + 1)..];
             return text;
         }
@@ -73,7 +64,7 @@ public static class AppLog
         try
         {
             if (maxBytes <= 0 || !File.Exists(path)) return [];
-            using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+            using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             var take = (int)Math.Min(stream.Length, maxBytes);
             stream.Seek(-take, SeekOrigin.End);
             var buffer = new byte[take];

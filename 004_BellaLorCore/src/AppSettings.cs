@@ -22,7 +22,7 @@ public sealed class AppSettings
     /// <summary>The culture name the user chose for the program, or null for Windows' own.</summary>
     public string? Language { get; set; }
 
-    public static string FilePath => Path.Combine(
+    private static string FilePath => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BellaLor.Net", "settings.json");
 
     public static AppSettings Load()

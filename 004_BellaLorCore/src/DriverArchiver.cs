@@ -34,7 +34,7 @@ public sealed record ArchiveOutcome(ArchiveResult Result, string Message, string
 [SupportedOSPlatform("windows")]
 public sealed class DriverArchiver
 {
-    public static string Folder => Path.Combine(
+    private static string Folder => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BellaLor.Net", "Driver Archives");
 
     /// <summary>The driver store the packages are taken from exists from Windows Vista (6.0) on.</summary>

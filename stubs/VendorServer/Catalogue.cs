@@ -24,7 +24,6 @@ internal sealed record Package
     public string Path { get; set; } = "";
     public string Sha256 { get; set; } = "";
     public string Md5 { get; set; } = "";
-    public long SizeBytes { get; set; }
     /// <summary>2 (buildable) when the zip holds the INF the catalogue names, else 1 (broken descriptor).</summary>
     public int Completeness { get; set; }
 }
@@ -49,7 +48,6 @@ internal sealed class Catalogue
             var bytes = System.IO.File.ReadAllBytes(p.Path);
             p.Sha256 = Convert.ToHexStringLower(SHA256.HashData(bytes));
             p.Md5 = Convert.ToHexStringLower(MD5.HashData(bytes));
-            p.SizeBytes = bytes.Length;
             using var zip = new ZipArchive(new MemoryStream(bytes));
             p.Completeness = zip.Entries.Any(e => e.FullName.Equals(p.InfName, StringComparison.OrdinalIgnoreCase)) ? 2 : 1;
         }

@@ -12,10 +12,10 @@ namespace BellaLor.Updating
         bool Busy,
         string Version,
         DateTime AtUtc,
-        string? WindowsLanguage = null,
-        string? AppLanguage = null,
-        string? Country = null,
-        string? InstallWhere = null,
+        string WindowsLanguage = null,
+        string AppLanguage = null,
+        string Country = null,
+        string InstallWhere = null,
         int? InstallFiles = null);
 
     /// <summary>
@@ -27,5 +27,5 @@ namespace BellaLor.Updating
         DateTime AtUtc,
         int ConsecutiveFailures = 0,
         int? MsiCode = null,
-        string? InstalledVersion = null);
+        string InstalledVersion = null);
 }

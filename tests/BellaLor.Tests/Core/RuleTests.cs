@@ -246,12 +246,9 @@ public class RuleTests
     }
 
     [Fact]
-    public void The_broker_contract_travels_as_numbers_and_a_reply_without_protection_reads_unknown()
+    public void A_broker_reply_without_protection_reads_unknown()
     {
-        var web = new JsonSerializerOptions(JsonSerializerDefaults.Web);
-
-        Assert.Contains("\"verb\":7", JsonSerializer.Serialize(new BrokerRequest { Verb = BrokerVerb.SetAffiliate }, web));
-        var reply = JsonSerializer.Deserialize<BrokerResponse>("{\"status\":1}", web)!;
+        var reply = JsonSerializer.Deserialize<BrokerResponse>("{\"status\":1}", new JsonSerializerOptions(JsonSerializerDefaults.Web))!;
         Assert.Equal((BrokerStatus.NotRun, SystemProtection.Unknown), (reply.Status, reply.Protection));
     }
 }

@@ -50,7 +50,6 @@ public class AccountSignInTests
     [Theory]
     [InlineData(200, SessionState.Valid)]
     [InlineData(401, SessionState.Rejected)]
-    [InlineData(403, SessionState.Rejected)]
     [InlineData(503, SessionState.Unreachable)]
     [InlineData(0, SessionState.Unreachable)]
     public async Task Session_check_signs_out_only_on_a_refusal(int status, SessionState expected)

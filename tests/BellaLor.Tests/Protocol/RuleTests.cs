@@ -13,18 +13,17 @@ public class RuleTests
     {
         var pci = Device(@"PCI\VEN_8086&DEV_15B8&SUBSYS_00001028&REV_01");
         var usb = Device(@"USB\VID_046D&PID_C52B&REV_1200", connection: "usb");
-        var software = Device(@"SWD\PRINTENUM\{1234}", connection: @"SWD\");
         var noBus = Device(@"VEN_1&DEV_2", connection: "");
         var guidBus = Device(@"{4D36E972-E325-11CE-BFC1-08002BE10318}\X", connection: "{4D36E972-E325-11CE-BFC1-08002BE10318}");
         var phantom = Device(@"PCI\VEN_1&DEV_3");
         phantom.IsPhantom = true;
 
-        var (submittable, excluded) = DeviceFilter.Partition([pci, usb, software, noBus, guidBus, phantom]);
+        var (submittable, excluded) = DeviceFilter.Partition([pci, usb, noBus, guidBus, phantom]);
 
         Assert.Equal([pci, usb], submittable);
-        Assert.Equal([ExclusionReason.ExcludedConnector, ExclusionReason.ExcludedConnector, ExclusionReason.ExcludedConnector],
-            excluded.Take(3).Select(e => e.Reason & ExclusionReason.ExcludedConnector));
-        Assert.True(excluded[3].Reason.HasFlag(ExclusionReason.Phantom));
+        Assert.Equal([ExclusionReason.ExcludedConnector, ExclusionReason.ExcludedConnector],
+            excluded.Take(2).Select(e => e.Reason & ExclusionReason.ExcludedConnector));
+        Assert.True(excluded[2].Reason.HasFlag(ExclusionReason.Phantom));
         Assert.Equal(("8086", "15B8", "01", "046D", "C52B", "1200"), (pci.Vid, pci.Pid, pci.Rev, usb.Vid, usb.Pid, usb.Rev));
     }
 

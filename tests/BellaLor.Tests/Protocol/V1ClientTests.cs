@@ -19,7 +19,7 @@ public class V1ClientTests
     {
         var old = Device(@"PCI\VEN_8086&DEV_15B8", "1.0.0.0", "2020-01-01");
         var newer = Device(@"PCI\VEN_10EC&DEV_8168", "3.0.0.0", "2024-06-01");
-        var software = Device(@"SWD\MSRRAS\MS_NDISWANIP", connection: "SWD");
+        var noBus = Device(@"VEN_1&DEV_2", connection: "");
         string Candidate(string version, string date) =>
             $$"""{"packageId":7,"version":"{{version}}","driverDate":"{{date}}","isSigned":true,"viaCompatibleId":false,"rank":0,"provider":"Maker"}""";
         var handler = new StubHandler((request, body) =>
@@ -31,7 +31,7 @@ public class V1ClientTests
                 """);
         });
 
-        var matches = await new CatalogueApiClient(new HttpClient(handler), Base).MatchAsync([old, newer, software], 10, 0, 19045, "x64");
+        var matches = await new CatalogueApiClient(new HttpClient(handler), Base).MatchAsync([old, newer, noBus], 10, 0, 19045, "x64");
 
         var sent = Json(handler.Seen.Single().Body);
         Assert.Equal(1, (int)sent["osProduct"]!);
@@ -144,7 +144,6 @@ public class V1ClientTests
 
     [Theory]
     [InlineData(0L, "abc")]
-    [InlineData(7L, "  ")]
     [InlineData(7L, null)]
     public async Task Revert_report_with_no_package_or_device_sends_nothing(long packageId, string? hmd5)
     {

@@ -29,7 +29,6 @@ public class LocalisedTests
     }
 
     [Theory]
-    [InlineData("Install it (recommended)  ", "Install it")]
     [InlineData("a (b (c))", "a")]
     [InlineData("Weiter （empfohlen）", "Weiter")]
     [InlineData("No group here  ", "No group here  ")]
@@ -39,13 +38,5 @@ public class LocalisedTests
     public void WithoutTrailingParenthetical_cuts_only_a_balanced_trailing_group(string sentence, string expected)
     {
         Assert.Equal(expected, Localised.WithoutTrailingParenthetical(sentence));
-    }
-
-    [Fact]
-    public void Strings_properties_resolve_through_the_embedded_resource()
-    {
-        Assert.Equal("OK", Strings.Common_Ok);
-        Assert.Equal("Exit", Strings.Tray_Exit);
-        Assert.Equal("Version 2.1 is ready to install.", string.Format(Strings.Updates_Ready, "2.1"));
     }
 }

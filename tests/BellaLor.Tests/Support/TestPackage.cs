@@ -7,13 +7,12 @@ using System.Text;
 
 namespace BellaLor.Tests.Support;
 
-/// <summary>A driver package zip: <c>new TestPackage { Hwid = "PCI\\VEN_1&amp;DEV_2", Version = "2.0.0.0" }.Write(folder)</c> returns its path (INF <c>{Name}.inf</c>, x86 and amd64 models, <c>{Name}x86.sys</c>/<c>{Name}x64.sys</c>, catalog <c>{Name}.cat</c>).</summary>
+/// <summary>A driver package zip: <c>new TestPackage { Version = "2.0.0.0" }.Write(folder)</c> returns its path (INF <c>{Name}.inf</c>, x86 and amd64 models of <c>PCI\VEN_8086&amp;DEV_1234</c>, <c>{Name}x86.sys</c>/<c>{Name}x64.sys</c>, catalog <c>{Name}.cat</c>).</summary>
 public sealed record TestPackage
 {
     public enum CatalogKind { Signed, NotListingSys, Missing, None }
 
     public string Name { get; init; } = "pkg";
-    public string Hwid { get; init; } = @"PCI\VEN_8086&DEV_1234";
     public string Version { get; init; } = "1.0.0.0";
     /// <summary>False leaves the .sys files the INF copies out of the zip.</summary>
     public bool WithSys { get; init; } = true;
@@ -34,10 +33,10 @@ public sealed record TestPackage
         %Maker%=Models,NTx86,NTamd64
 
         [Models.NTx86]
-        %Device%=Install,{{Hwid}}
+        %Device%=Install,PCI\VEN_8086&DEV_1234
 
         [Models.NTamd64]
-        %Device%=Install,{{Hwid}}
+        %Device%=Install,PCI\VEN_8086&DEV_1234
 
         [Install.NTx86]
         CopyFiles=Files.x86

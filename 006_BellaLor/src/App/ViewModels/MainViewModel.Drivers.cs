@@ -34,7 +34,7 @@ public partial class MainViewModel
     [ObservableProperty] private bool _isScanning;
 
     /// <summary>True from the install button to the last row, the restore point included.</summary>
-    [ObservableProperty] private bool _isInstallRunning;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsBusy))] private bool _isInstallRunning;
 
     /// <summary>The one helper of this run, which the App starts with the window.</summary>
     private static ElevatedBroker Broker => ((App)Application.Current).Broker!;

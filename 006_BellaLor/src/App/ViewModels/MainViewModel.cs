@@ -38,8 +38,8 @@ public partial class MainViewModel : ObservableObject
     /// <summary>The partner offers of the More apps tab; the tab shows while it has any.</summary>
     public MemberPricesViewModel MemberPrices { get; }
 
-    /// <summary>True while any row is downloading or installing.</summary>
-    public bool IsBusy => Devices.Any(d => d.IsBusy);
+    /// <summary>True while an install runs (its restore point included) or any row is downloading or installing.</summary>
+    public bool IsBusy => IsInstallRunning || Devices.Any(d => d.IsBusy);
 
     /// <summary>Puts a scan's devices on the list, one row per group.</summary>
     public void ShowDevices(IReadOnlyList<ScannedDevice> devices, IReadOnlyDictionary<string, DriverMatch>? byHash) =>

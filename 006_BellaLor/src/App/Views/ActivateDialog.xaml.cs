@@ -52,7 +52,8 @@ public partial class ActivateDialog : Window
                     return;
                 case AccountApiResult.Rejected:
                     AppLog.Info(LogArea.Account, "the sign-in was refused");
-                    Show(Strings.Api_SignInRejected);
+                    // The server's own reason where it gave one (the client falls back to the plain refusal).
+                    Show(outcome.Message);
                     return;
                 case AccountApiResult.NetworkError:
                     AppLog.Warn(LogArea.Account, "could not sign in: " + outcome.Message);
