@@ -56,7 +56,7 @@ public sealed class LicenceStoreViewModel
         Window = await _client.LicenceWindowAsync(MachineIdentity.StableComputerId);
         if (Window is { Rungs.Count: > 0 } window)
         {
-            Rungs = window.Rungs.Select(ToRow).ToList();
+            Seed(window);
             return;
         }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -91,7 +90,6 @@ public partial class MainViewModel
                 .GroupBy(m => m.Hmd5, StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
             ShowDevices(devices, byHash);
-            foreach (var row in Devices) row.PropertyChanged += OnRowSelected;
             _listSeen++;
 
             // Every offer goes into the history, where its outcome is written later; a package that
@@ -168,12 +166,6 @@ public partial class MainViewModel
             AppLog.Warn(LogArea.Scan, "could not read the system information: " + ex.Message);
             return null;
         }
-    }
-
-    private void OnRowSelected(object? sender, PropertyChangedEventArgs e)
-    {
-        if (e.PropertyName == nameof(DeviceItemViewModel.IsSelected) && sender is DeviceItemViewModel { IsSelected: true })
-            _selectionMade++;
     }
 
     private async Task ReportScanAsync(IReadOnlyList<ScannedDevice> devices, bool databaseAnswered, bool firstScan)
@@ -543,6 +535,5 @@ public partial class MainViewModel
     {
         var plain = new DeviceItemViewModel(row.Instances, null) { InstallStatus = done };
         DeviceRows.Replace(_allDevices, Devices, _allDevices.Select(d => ReferenceEquals(d, row) ? plain : d), OnDeviceChanged);
-        plain.PropertyChanged += OnRowSelected;
     }
 }

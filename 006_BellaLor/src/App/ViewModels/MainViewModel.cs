@@ -48,6 +48,9 @@ public partial class MainViewModel : ObservableObject
     private void OnDeviceChanged(object? sender, PropertyChangedEventArgs e)
     {
         if (e.PropertyName == nameof(DeviceItemViewModel.IsBusy)) OnPropertyChanged(nameof(IsBusy));
+        // The scan report counts each row the person ticked.
+        else if (e.PropertyName == nameof(DeviceItemViewModel.IsSelected) && sender is DeviceItemViewModel { IsSelected: true })
+            _selectionMade++;
     }
 
     /// <summary>Whether this PC has Pro now, from the account and this PC's licence as last stored.</summary>
