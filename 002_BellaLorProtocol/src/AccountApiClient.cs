@@ -146,11 +146,8 @@ public sealed class AccountApiClient
         {
             using var response = await PostAsync("api/v1/account/signin", new { email, password, computerId }, null, ct).ConfigureAwait(false);
             if (response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
-            {
-                var refusal = await ReadAsync<ProblemDto>(response, ct).ConfigureAwait(false);
                 return new AccountApiOutcome(AccountApiResult.Rejected, new AccountEntitlement(),
-                    refusal?.Problem is { Length: > 0 } problem ? problem : Strings.Api_SignInRejected);
-            }
+                    (await ProblemAsync(response, Strings.Api_SignInRejected, ct).ConfigureAwait(false))!);
             var account = response.IsSuccessStatusCode ? await ReadAsync<AccountEntitlement>(response, ct).ConfigureAwait(false) : null;
             // A token that never runs out cannot be kept (AccountStore drops it), so it counts as no token.
             if (account is not { Token.Length: > 0, TokenExpiresUtc: not null })
