@@ -1,5 +1,4 @@
 using System.Net;
-using System.Text.Json.Nodes;
 using BellaLor.Protocol;
 using BellaLor.Tests.Support;
 using static BellaLor.Tests.Protocol.Wire;
@@ -22,7 +21,7 @@ public class AccountSignInTests
 
         Assert.Equal((AccountApiResult.Ok, "tok", new DateTime(2030, 1, 1, 0, 0, 0, DateTimeKind.Utc)),
             (outcome.Result, outcome.Account.Token, outcome.Account.TokenExpiresUtc));
-        var sent = JsonNode.Parse(handler.Seen[0].Body!)!;
+        var sent = Json(handler.Seen[0].Body);
         Assert.Equal(("a@b.test", "pw", "PC-1"), ((string)sent["email"]!, (string)sent["password"]!, (string)sent["computerId"]!));
     }
 

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Text.Json.Nodes;
 using BellaLor.Protocol;
 using BellaLor.Tests.Support;
 using static BellaLor.Tests.Protocol.Wire;
@@ -9,8 +8,6 @@ namespace BellaLor.Tests.Protocol;
 /// <summary>AccountApiClient, SupportClient and UploadClient against the shapes in PROTOCOL_SHAPES.md.</summary>
 public class NewClientTests
 {
-    static JsonNode Json(string? body) => JsonNode.Parse(body!)!;
-
     [Fact]
     public async Task Account_api_inspects_redeems_and_manages_the_seats()
     {

@@ -2,7 +2,6 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text.Json;
-using System.Text.Json.Nodes;
 using BellaLor.Protocol;
 using BellaLor.Tests.Support;
 using static BellaLor.Tests.Protocol.Wire;
@@ -12,8 +11,6 @@ namespace BellaLor.Tests.Protocol;
 /// <summary>The api/v1 JSON clients: match, package, reports, release, offers.</summary>
 public class V1ClientTests
 {
-    static JsonNode Json(string? body) => JsonNode.Parse(body!)!;
-
     [Fact]
     public async Task Catalogue_match_sends_the_ids_and_keeps_only_real_upgrades()
     {

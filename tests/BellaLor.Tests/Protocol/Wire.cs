@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using BellaLor.Protocol;
 
@@ -28,6 +29,9 @@ static class Wire
         }
         return sb.ToString();
     }
+
+    /// <summary>A JSON body the client sent.</summary>
+    public static JsonNode Json(string? body) => JsonNode.Parse(body!)!;
 
     public static string Md5(byte[] bytes) => Convert.ToHexString(MD5.HashData(bytes)).ToLowerInvariant();
 
