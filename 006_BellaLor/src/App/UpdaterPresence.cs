@@ -14,8 +14,7 @@ internal static class UpdaterPresence
     /// through; null when there is nothing to say.
     /// </summary>
     public static string? Trouble =>
-        // 0 and 3010 are the installs that went through (3010: Windows wants a restart to finish).
-        UpdateState.ReadUpdater() is { MsiCode: { } code } && code is not (0 or 3010)
+        UpdateState.ReadUpdater() is { MsiCode: { } code } && !UpdateState.MsiWentThrough(code)
             ? Strings.Updates_NotInstalling + " " + Strings.Updates_WillTryAgain
             : null;
 

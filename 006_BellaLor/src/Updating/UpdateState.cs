@@ -28,6 +28,12 @@ public static class UpdateState
     public static readonly TimeSpan InstallWindow = TimeSpan.FromHours(2);
 
     /// <summary>
+    /// Whether msiexec's exit code is an install that went through: 0, or 3010 when Windows wants a
+    /// restart to finish it.
+    /// </summary>
+    public static bool MsiWentThrough(int code) => code is 0 or 3010;
+
+    /// <summary>
     /// Whether a close has been requested ahead of an install.
     /// </summary>
     public static bool InstallImminent

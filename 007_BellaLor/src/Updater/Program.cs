@@ -236,8 +236,7 @@ internal sealed class Program
                     Discard(UpdatePaths.Installing);
                     Discard(UpdatePaths.CloseRequest);
                 }
-                // 3010: installed, and Windows wants a restart to finish.
-                installed = msiCode is 0 or 3010;
+                installed = UpdateState.MsiWentThrough(msiCode.Value);
                 detail = $"msiexec {msiCode}";
             }
         }
