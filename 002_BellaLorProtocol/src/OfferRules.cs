@@ -40,6 +40,14 @@ public static class OfferRules
         return IndexIn(compatibleIds, wanted) is int compatible ? compatible + CompatibleOffset : null;
     }
 
+    /// <summary>The id at <paramref name="rank"/>, the other way round from <see cref="RankOf"/>: the one the catalogue matched, which the install binds. The first hardware id when the rank names none; null when there is none.</summary>
+    public static string? MatchedId(int rank, IReadOnlyList<string> hardwareIds, IReadOnlyList<string> compatibleIds)
+    {
+        var (ids, index) = rank >= CompatibleOffset ? (compatibleIds, rank - CompatibleOffset) : (hardwareIds, rank);
+        return index >= 0 && index < ids.Count && !string.IsNullOrWhiteSpace(ids[index]) ? ids[index].Trim()
+            : hardwareIds.Count > 0 ? hardwareIds[0] : null;
+    }
+
     private static int? IndexIn(IReadOnlyList<string> ids, string wanted)
     {
         if (ids is null)

@@ -1,5 +1,6 @@
 using BellaLor.Helper;
 using BellaLor.Parser;
+using BellaLor.Protocol;
 using BellaLor.Tests.Support;
 
 namespace BellaLor.Tests.Helper;
@@ -39,5 +40,20 @@ public class InfChoiceTests
 
         Assert.Equal("newer.inf", DriverInstaller.ChooseInf(archive, Hwid, InfArchitecture.X64, Windows10)?.InfName);
         Assert.Equal("later.inf", DriverInstaller.ChooseInf(archive, Hwid, InfArchitecture.X64, Windows11)?.InfName);
+    }
+
+    [Fact]
+    public void The_helper_is_given_the_id_the_catalogue_matched_and_finds_its_inf()
+    {
+        string[] hardware = [Hwid + "&SUBSYS_00011AB4&REV_01", Hwid + "&SUBSYS_00011AB4", Hwid + "&CC_020000", Hwid];
+        string[] compatible = [@"PCI\VEN_8086&CC_020000", @"PCI\CC_0200"];
+        using var dir = new TempDir();
+        var archive = ArchiveReader.Read(new TestPackage().Write(dir.Path));
+
+        Assert.Equal(hardware[0], OfferRules.MatchedId(0, hardware, compatible));
+        Assert.Equal(@"PCI\CC_0200", OfferRules.MatchedId(OfferRules.CompatibleOffset + 1, hardware, compatible));
+        Assert.Equal(hardware[0], OfferRules.MatchedId(-1, hardware, compatible));
+        Assert.Null(DriverInstaller.ChooseInf(archive, hardware[0], InfArchitecture.X64, Windows10));
+        Assert.Equal("pkg.inf", DriverInstaller.ChooseInf(archive, OfferRules.MatchedId(3, hardware, compatible)!, InfArchitecture.X64, Windows10)?.InfName);
     }
 }

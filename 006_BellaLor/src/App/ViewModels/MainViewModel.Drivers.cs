@@ -263,7 +263,7 @@ public partial class MainViewModel
                 }
                 InstallLine = batch ? string.Format(Strings.Install_BatchProgress, i + 1, rows.Count)
                     : string.Format(Strings.Install_InstallingNamed, rows[i].Name);
-                var outcome = await InstallOneAsync(rows[i]);
+                var outcome = await InstallOneAsync(rows[i], point.Result);
                 if (outcome == UpdateOutcome.Installed) installed++;
                 // The helper could not be run at all: the rows after it would meet the same.
                 stopped = outcome is null;
@@ -332,7 +332,7 @@ public partial class MainViewModel
     /// Downloads and installs one row's package. Returns what went into the history, Failed for a
     /// download that did not arrive, and null when the helper could not be run.
     /// </summary>
-    private async Task<UpdateOutcome?> InstallOneAsync(DeviceItemViewModel row)
+    private async Task<UpdateOutcome?> InstallOneAsync(DeviceItemViewModel row, RestorePointResult restorePoint)
     {
         var match = row.Match!;
         var path = Path.Combine(DownloadPaths.Current, $"{match.PackageId}.zip");
@@ -386,13 +386,16 @@ public partial class MainViewModel
         row.InstallStatus = Broker.IsRunning ? Strings.Install_Installing : Strings.Install_WaitingForApproval;
         BrokerResponse response;
         var clock = Stopwatch.StartNew();
+        // A display driver install may take the render thread with it: the window survives that for a while.
+        if (RenderThreadLoss.IsDisplayClass(row.Device.ClassDev)) RenderThreadLoss.NoteDisplayInstall();
         try
         {
             var sending = Broker.SendAsync(new BrokerRequest
             {
                 Verb = BrokerVerb.InstallDriver,
                 ArchivePath = path,
-                Hwid = row.HardwareId,
+                // The helper binds the id the catalogue matched, as Windows does with the package's INF.
+                Hwid = OfferRules.MatchedId(match.MatchedIdRank, row.Device.HardwareIds, row.Device.CompatibleIds) ?? row.HardwareId,
                 PackageId = match.PackageId,
             });
             // The row's clock runs while the helper works.
@@ -447,6 +450,7 @@ public partial class MainViewModel
                 Detail = response.Detail ?? "",
                 ArchiveName = Path.GetFileName(path),
                 ArchiveBytes = new FileInfo(path).Length,
+                RestorePoint = restorePoint.ToString(),
                 AppLogTail = AppLog.Tail(16 * 1024),
                 ComputerId = MachineIdentity.StableComputerId,
                 OsBuild = OsVersion.Build,
