@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -83,8 +84,9 @@ public partial class App : Application
 
     private void OnSnapshotTick()
     {
-        // The updater has a release to install and asks the app to step aside.
-        if (UpdateState.InstallImminent)
+        // The updater has a release to install and asks the app to step aside; a request left
+        // from before this start is not this run's.
+        if (UpdateState.InstallImminent && File.GetLastWriteTimeUtc(UpdatePaths.CloseRequest) >= Process.GetCurrentProcess().StartTime.ToUniversalTime())
         {
             AppLog.Info(LogArea.Launch, "the updater is about to install; closing");
             _snapshotTimer?.Stop();

@@ -27,14 +27,25 @@ internal static class UpdaterPresence
     }
 
     /// <summary>
-    /// Install now: the updater installs what it staged as soon as the app is not busy, asking it to
-    /// close first. False when no running updater holds a staged version, so the website is the way.
+    /// Install now: the close request, on which the app closes and the updater installs what it
+    /// staged. False when no running updater holds a staged version or the request could not be
+    /// written, so the website is the way.
     /// </summary>
     public static bool RequestApply()
     {
         var updater = UpdateState.ReadUpdater();
-        var ready = updater is { StagedVersion.Length: > 0 } && DateTime.UtcNow - updater.AtUtc < UpdateState.Fresh;
-        AppLog.Info(LogArea.UI, ready ? $"install now: the updater installs {updater!.StagedVersion} once the app is free" : "install now: no running updater holds a staged version");
+        // The updater rewrites its file on every beat: a file that old has no updater behind it.
+        var ready = updater is { StagedVersion.Length: > 0 }
+                    && DateTime.UtcNow - File.GetLastWriteTimeUtc(UpdatePaths.UpdaterState) < UpdateState.Fresh;
+        try
+        {
+            if (ready) File.WriteAllText(UpdatePaths.CloseRequest, updater!.StagedVersion);
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            ready = false;
+        }
+        AppLog.Info(LogArea.UI, ready ? $"install now: the app closes and the updater installs {updater!.StagedVersion}" : "install now: no running updater holds a staged version");
         return ready;
     }
 }

@@ -20,7 +20,8 @@ internal sealed class Program
     // How often the updater looks for a check request; the app redraws its update line as often.
     private static readonly TimeSpan Look = TimeSpan.FromSeconds(5);
 
-    // updater.json is rewritten at least this often, so the app never finds it stale.
+    // updater.json is rewritten at least this often, so the app never finds it stale. Its AtUtc is
+    // the time of the last answer: only an answer may stand at or after a check request.
     private static readonly TimeSpan Beat = UpdateState.Fresh / 2;
 
     private readonly Api _api;
@@ -32,6 +33,10 @@ internal sealed class Program
     private Api.Release? _staged;
     private string _from = "";
 
+    // The first look checks unasked, once a version is known; after that, only a check request does.
+    private bool _first = true;
+    private DateTime _writtenUtc;
+
     /// <summary>What updater.json says now.</summary>
     internal UpdaterSnapshot Now { get; private set; }
 
@@ -40,10 +45,9 @@ internal sealed class Program
         _api = api;
         _updates = updates;
         _write = write;
-        // A former run's failures and installed version carry over. What it staged counts again
-        // only once a check has found it whole.
-        Now = (last ?? new UpdaterSnapshot("", "", DateTime.UtcNow))
-            with { Doing = "started", StagedVersion = "", AtUtc = DateTime.UtcNow };
+        // A former run's failures, installed version and last answer carry over. What it staged
+        // counts again only once a check has found it whole.
+        Now = (last ?? new UpdaterSnapshot("", "", default)) with { Doing = "started", StagedVersion = "" };
     }
 
     private static async Task<int> Main()
@@ -58,23 +62,10 @@ internal sealed class Program
             run.Write(run.Now);
             Log.Say("started");
 
-            // The first look checks unasked; after that, only a check request does.
-            var first = true;
             while (true)
             {
-                var request = UpdateState.TakeCheckRequest();
-                var version = request?.AppVersion ?? UpdateState.ReadApp()?.Version ?? run.Now.InstalledVersion;
-                if ((first || request is not null) && !string.IsNullOrEmpty(version))
-                    await run.CheckAsync(version, MachineId());
-                else if (request is not null)
-                    Log.Say("a check was asked for with no version to ask about");
-                first = false;
-
-                await run.InstallWhenFreeAsync(MachineId());
-
+                await run.LookAsync(MachineId());
                 await Task.Delay(Look);
-                if (DateTime.UtcNow - run.Now.AtUtc >= Beat)
-                    run.KeepFresh();
             }
         }
         catch (Exception e)
@@ -82,6 +73,25 @@ internal sealed class Program
             Log.Crashed(e);
             return 1;
         }
+    }
+
+    /// <summary>One look: a check when one is due, an install when one is staged, and the beat.</summary>
+    internal async Task LookAsync(string machineId)
+    {
+        var request = UpdateState.TakeCheckRequest();
+        var version = request?.AppVersion ?? UpdateState.ReadApp()?.Version ?? Now.InstalledVersion;
+        if ((_first || request is not null) && !string.IsNullOrEmpty(version))
+        {
+            await CheckAsync(version, machineId);
+            _first = false;
+        }
+        else if (request is not null)
+            Log.Say("a check was asked for with no version to ask about");
+
+        await InstallWhenFreeAsync(machineId);
+
+        if (DateTime.UtcNow - _writtenUtc >= Beat)
+            KeepFresh();
     }
 
     /// <summary>The machine id the app hands over; empty until it has.</summary>
@@ -101,7 +111,7 @@ internal sealed class Program
     internal async Task CheckAsync(string version, string machineId)
     {
         Log.Say($"checking {version}");
-        Write(Now with { Doing = "checking", AtUtc = DateTime.UtcNow });
+        Write(Now with { Doing = "checking" });
 
         var answer = await _api.CheckAsync(version, machineId);
         if (answer is null)
@@ -217,9 +227,15 @@ internal sealed class Program
                 }
                 if (Running(app))
                 {
-                    // The app closes when it sees this, and the install follows once it is gone.
-                    if (!UpdateState.InstallImminent)
-                        File.WriteAllText(UpdatePaths.CloseRequest, release.Version);
+                    // On screen, the release waits for the person's Install now, which closes the app.
+                    if (app!.Window == AppWindow.Shown)
+                    {
+                        Waiting("staged, waiting while the app is on screen");
+                        return;
+                    }
+                    // Hidden in the tray, the app closes when it sees this, and the install follows
+                    // once it is gone.
+                    File.WriteAllText(UpdatePaths.CloseRequest, release.Version);
                     Waiting("staged, waiting for the app to close");
                     return;
                 }
@@ -260,7 +276,8 @@ internal sealed class Program
 
         Discard(Path.Combine(_updates, release.FileName));
         Write(installed
-            ? Now with { Doing = "installed", StagedVersion = "", MsiCode = msiCode, InstalledVersion = release.Version,
+            ? Now with { Doing = "installed", StagedVersion = "", MsiCode = msiCode,
+                         InstalledVersion = release.IsUpdaterPayload ? Now.InstalledVersion : release.Version,
                          ConsecutiveFailures = 0, AtUtc = DateTime.UtcNow }
             : Now with { Doing = "install failed", StagedVersion = "", MsiCode = msiCode,
                          ConsecutiveFailures = Now.ConsecutiveFailures + 1, AtUtc = DateTime.UtcNow });
@@ -317,10 +334,11 @@ internal sealed class Program
             Write(Now with { Doing = doing, AtUtc = DateTime.UtcNow });
     }
 
+    // The file is written again as it is: its write time tells the app the updater runs.
     private void KeepFresh()
     {
         lock (_gate)
-            Write(Now with { AtUtc = DateTime.UtcNow });
+            Write(Now);
     }
 
     private void Write(UpdaterSnapshot state)
@@ -328,6 +346,7 @@ internal sealed class Program
         lock (_gate)
         {
             Now = state;
+            _writtenUtc = DateTime.UtcNow;
             if (!_write(state))
                 Log.Say("updater.json could not be written");
         }

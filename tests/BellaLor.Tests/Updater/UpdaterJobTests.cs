@@ -6,7 +6,10 @@ using BellaLor.Updating;
 
 namespace BellaLor.Tests.Updater;
 
-/// <summary>The updater's jobs, through Program's cycle and Api against a local version server.</summary>
+/// <summary>
+/// The updater's jobs, through Program's cycle and Api against a local version server. The app's
+/// side of the state files is where the updater reads it, under UpdatePaths.
+/// </summary>
 public sealed class UpdaterJobTests : IDisposable
 {
     private static readonly TimeSpan Patience = TimeSpan.FromMinutes(3);
@@ -24,14 +27,22 @@ public sealed class UpdaterJobTests : IDisposable
                            null);
     }
 
-    public void Dispose() => _dir.Dispose();
+    public void Dispose()
+    {
+        _dir.Dispose();
+        foreach (var path in new[] { UpdatePaths.AppState, UpdatePaths.CheckRequest, UpdatePaths.CloseRequest, Setup.WorkingCopy })
+            if (File.Exists(path)) File.Delete(path);
+    }
 
-    private string Release(string? sha256 = null) =>
-        $$"""{"update":{"version":"1.1.0","fileName":"BellaLor-1.1.0.msi","sha256":"{{sha256 ?? Convert.ToHexString(SHA256.HashData(_file))}}","sizeBytes":3000,"notes":"","aheadOfTheRamp":false,"kind":"app"},"affiliate":null}""";
+    private string Release(string? sha256 = null, string kind = "app") =>
+        $$"""{"update":{"version":"1.1.0","fileName":"BellaLor-1.1.0.msi","sha256":"{{sha256 ?? Convert.ToHexString(SHA256.HashData(_file))}}","sizeBytes":3000,"notes":"","aheadOfTheRamp":false,"kind":"{{kind}}"},"affiliate":null}""";
 
-    private UpdateLineState Line(DateTime requested) =>
-        UpdateLine.Decide(JsonSerializer.Deserialize(_updaterJson[^1], UpdateJson.Default.UpdaterSnapshot),
+    private UpdateLineState Line(DateTime? requested, string? json = null) =>
+        UpdateLine.Decide(JsonSerializer.Deserialize(json ?? _updaterJson[^1], UpdateJson.Default.UpdaterSnapshot),
                           requested, DateTime.UtcNow, Patience);
+
+    private static void AppRuns(AppWindow window) =>
+        UpdateState.WriteApp(new AppSnapshot(Environment.ProcessId, window, false, "1.0.0", DateTime.UtcNow));
 
     private void ServeRelease(string json) => VersionServer.Answer(c =>
     {
@@ -56,6 +67,62 @@ public sealed class UpdaterJobTests : IDisposable
         await _run.CheckAsync("1.1.0", "machine-7");
 
         Assert.Equal(UpdateLineState.UpToDate, Line(requested));
+    }
+
+    [Fact]
+    public async Task A_check_asked_for_reads_checking_until_the_answer_even_across_the_beat()
+    {
+        var requested = DateTime.UtcNow;
+        ServeRelease("""{"update":null}""");
+        await _run.LookAsync("machine-7");
+
+        UpdateState.WriteCheckRequest(new CheckRequest("1.0.0", DateTime.UtcNow));
+        await _run.LookAsync("machine-7");
+
+        // The beat, "checking", then the answer.
+        Assert.Equal([UpdateLineState.Checking, UpdateLineState.Checking, UpdateLineState.UpToDate], _updaterJson.Select(j => Line(requested, j)));
+    }
+
+    [Fact]
+    public async Task The_first_check_waits_until_the_app_has_said_its_version()
+    {
+        ServeRelease("""{"update":null}""");
+        await _run.LookAsync("machine-7");
+        Assert.Empty(VersionServer.To("/api/v1/version"));
+
+        AppRuns(AppWindow.Hidden);
+        await _run.LookAsync("machine-7");
+
+        Assert.Contains("\"version\":\"1.0.0\"", VersionServer.To("/api/v1/version").Single().Body);
+    }
+
+    [Fact]
+    public async Task A_staged_release_waits_while_the_app_is_on_screen_and_asks_it_to_close_from_the_tray()
+    {
+        ServeRelease(Release());
+        Directory.CreateDirectory(UpdatePaths.Updates);
+        AppRuns(AppWindow.Shown);
+        await _run.LookAsync("machine-7");
+
+        Assert.Equal(UpdateLineState.Ready, Line(null));
+        Assert.False(File.Exists(UpdatePaths.CloseRequest));
+
+        AppRuns(AppWindow.Hidden);
+        await _run.LookAsync("machine-7");
+
+        Assert.Equal("1.1.0", File.ReadAllText(UpdatePaths.CloseRequest));
+    }
+
+    [Fact]
+    public async Task An_updater_payload_leaves_the_apps_version_as_it_was()
+    {
+        ServeRelease(Release(kind: "updater"));
+        var run = new Program(new Api(), _dir.Path, _ => true, new UpdaterSnapshot("installed", "", DateTime.UtcNow, InstalledVersion: "1.0.0"));
+
+        await run.LookAsync("machine-7");
+
+        Assert.Equal(_file, File.ReadAllBytes(Setup.WorkingCopy));
+        Assert.Equal("1.0.0", run.Now.InstalledVersion);
     }
 
     [Fact]
