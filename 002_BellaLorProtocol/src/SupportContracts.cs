@@ -24,7 +24,7 @@ public enum SupportState
 }
 
 /// <summary>
-/// The four options on the support-reply form. The server wants the text, not the number.
+/// The five options on the support-reply form. The server wants the text, not the number.
 /// </summary>
 [JsonConverter(typeof(JsonStringEnumConverter<SupportCategory>))]
 public enum SupportCategory

@@ -75,14 +75,14 @@ public static class InstallReporter
                                                bool wasFaulty, string? restorePoint,
                                                CancellationToken ct = default)
     {
-        // Every nullable argument but hmd5 is passed through unchanged, so null reaches the report
-        // as null; a missing hmd5 goes as empty, which the client declines to send.
+        // Every nullable argument is passed through unchanged. No defaults are filled in, so null
+        // reaches the report as null.
         var report = new DriverRevertReport
         {
             PackageId     = packageId,
             Result        = (int)result,
             ComputerId    = MachineIdentity.StableComputerId,
-            Hmd5          = hmd5 ?? "",
+            Hmd5          = hmd5,
             FromVersion   = fromVersion,
             ToVersion     = toVersion,
             FoundVersion  = foundVersion,

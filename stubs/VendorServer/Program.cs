@@ -373,10 +373,7 @@ app.MapPost("api/v1/account/signin", async (HttpRequest request) =>
 });
 
 app.MapPost("api/v1/account/session", (HttpRequest request) =>
-    records.Read("account-signin").FirstOrDefault(s => Text(s, "token") == Bearer(request)
-        && DateTime.Parse(Text(s, "tokenExpiresUtc"), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind) > DateTime.UtcNow) is { } session
-        ? Results.Json(SignedIn(session))
-        : Refused(401, "Sign in again."));
+    SessionOf(request) is { } session ? Results.Json(SignedIn(session)) : Refused(401, "Sign in again."));
 
 app.MapPost("api/v1/account/code/inspect", async (HttpRequest request) =>
 {
@@ -399,7 +396,7 @@ app.MapPost("api/v1/account/licence", async (HttpRequest request) =>
 
 app.MapPost("api/v1/account/seats", async (HttpRequest request) =>
 {
-    if (Bearer(request) is null) return Refused(401, "Sign in again.");
+    if (SessionOf(request) is null) return Refused(401, "Sign in again.");
     if (await BodyAsync(request) is not { } body || Text(body, "machineId").Length == 0) return Refused(400, "machineId missing");
     // No account holds a licence, so none has a seat.
     return Results.Json(new { seats = Array.Empty<object>() });
@@ -407,7 +404,7 @@ app.MapPost("api/v1/account/seats", async (HttpRequest request) =>
 
 app.MapPost("api/v1/account/seats/rename", async (HttpRequest request) =>
 {
-    if (Bearer(request) is null) return Refused(401, "Sign in again.");
+    if (SessionOf(request) is null) return Refused(401, "Sign in again.");
     if (await BodyAsync(request) is not { } body || Number(body, "seatId") <= 0 || Text(body, "name").Trim().Length == 0)
         return Refused(400, "seatId and name are required");
     return Refused(404, $"PC {Number(body, "seatId")} is not on this account.");
@@ -415,7 +412,7 @@ app.MapPost("api/v1/account/seats/rename", async (HttpRequest request) =>
 
 app.MapPost("api/v1/account/seats/release", async (HttpRequest request) =>
 {
-    if (Bearer(request) is null) return Refused(401, "Sign in again.");
+    if (SessionOf(request) is null) return Refused(401, "Sign in again.");
     // machineId carries the seat line, computerId the calling PC.
     if (await BodyAsync(request) is not { } body || Number(body, "machineId") <= 0 || Text(body, "computerId").Length == 0)
         return Refused(400, "machineId (the seat) and computerId are required");
@@ -599,6 +596,10 @@ Dictionary<long, (int Ok, int Failed, int Attempts)> Reliability() =>
             g.Count()));
 
 JsonObject? Account(IFormCollection form) => AccountOf(form["email"].ToString(), form["md5pass"].ToString());
+
+JsonObject? SessionOf(HttpRequest request) =>
+    records.Read("account-signin").FirstOrDefault(s => Text(s, "token") == Bearer(request)
+        && DateTime.Parse(Text(s, "tokenExpiresUtc"), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind) > DateTime.UtcNow);
 
 JsonObject? AccountOf(string email, string passwordMd5) =>
     accounts.FirstOrDefault(a =>

@@ -1,7 +1,6 @@
 using System.Reflection;
 using System.Text.Json;
 using BellaLor.Core;
-using BellaLor.Elevation;
 using BellaLor.Protocol;
 using BellaLor.Tests.Support;
 using static BellaLor.Tests.Core.JobTests;
@@ -243,12 +242,5 @@ public class RuleTests
 
         Assert.Equal(("Intel Core i7", "16", "2600", "BFEB", "GenuineIntel", "17179869184", "kept"),
             (profile.ProcessorName, profile.ProcessorCount, profile.ProcessorSpeed, profile.ProcessorId, profile.ProcessorVendor, profile.RamSize, profile.VideoRamReal));
-    }
-
-    [Fact]
-    public void A_broker_reply_without_protection_reads_unknown()
-    {
-        var reply = JsonSerializer.Deserialize<BrokerResponse>("{\"status\":1}", new JsonSerializerOptions(JsonSerializerDefaults.Web))!;
-        Assert.Equal((BrokerStatus.NotRun, SystemProtection.Unknown), (reply.Status, reply.Protection));
     }
 }

@@ -5,7 +5,7 @@ using static BellaLor.Tests.Protocol.Wire;
 
 namespace BellaLor.Tests.Protocol;
 
-/// <summary>AccountApiClient, SupportClient and UploadClient against the shapes in PROTOCOL_SHAPES.md.</summary>
+/// <summary>AccountApiClient, SupportClient and UploadClient.</summary>
 public class NewClientTests
 {
     [Fact]

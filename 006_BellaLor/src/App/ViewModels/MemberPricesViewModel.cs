@@ -195,7 +195,7 @@ public sealed partial class MemberPricesViewModel : ObservableObject
         var offers = await _client.OffersAsync(MachineIdentity.StableComputerId, MachineMark.Current);
 
         // A read that could not be used shows the same as no offer at all.
-        if (offers.Count == 0)
+        if (offers is null)
         {
             // The fetch time and the disk copy are left as they were, so the next refresh outside
             // an open tries again.
