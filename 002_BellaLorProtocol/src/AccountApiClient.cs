@@ -66,19 +66,22 @@ public sealed class AccountApiClient
         }
     }
 
-    /// <summary>This computer's licence; null when it has none or it cannot be read.</summary>
-    public async Task<MachineLicence?> LicenceAsync(string computerId, string? token, CancellationToken ct = default)
+    /// <summary>
+    /// This computer's licence; null when it has none or it cannot be read. None is the server's
+    /// own no (404: no licence for this PC), false for no answer.
+    /// </summary>
+    public async Task<(MachineLicence? Licence, bool None)> LicenceAsync(string computerId, string? token, CancellationToken ct = default)
     {
         try
         {
             using var response = await PostAsync("api/v1/account/licence", new { computerId }, token, ct).ConfigureAwait(false);
             return response.IsSuccessStatusCode
-                ? await response.Content.ReadFromJsonAsync<MachineLicence>(Json, ct).ConfigureAwait(false)
-                : null;
+                ? (await response.Content.ReadFromJsonAsync<MachineLicence>(Json, ct).ConfigureAwait(false), false)
+                : (null, response.StatusCode == HttpStatusCode.NotFound);
         }
         catch (Exception ex) when (ex is HttpRequestException or JsonException or OperationCanceledException)
         {
-            return null;
+            return (null, false);
         }
     }
 

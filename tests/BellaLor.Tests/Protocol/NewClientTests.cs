@@ -30,7 +30,7 @@ public class NewClientTests
 
         var found = await client.InspectAsync("ABCD-1234", "PC-TEST-0001");
         var (error, mime) = await client.RedeemAsync("ABCD-1234", "PC-TEST-0001", null, "tok");
-        var licence = await client.LicenceAsync("PC-TEST-0001", null);
+        var (licence, _) = await client.LicenceAsync("PC-TEST-0001", null);
         var seats = await client.SeatsAsync("tok", "PC-TEST-0001");
         var renamed = await client.RenameSeatAsync("tok", 7, "Kitchen", "PC-TEST-0001");
         var released = await client.ReleaseSeatAsync("tok", 7, "PC-TEST-0001");
@@ -57,10 +57,24 @@ public class NewClientTests
         Assert.Equal(BellaLor.Strings.Api_Offline, (await offline.RedeemAsync("C", "PC", null)).Problem);
         Assert.Equal(BellaLor.Strings.Api_Offline, await offline.ReleaseSeatAsync("t", 1, "PC"));
         await Assert.ThrowsAsync<HttpRequestException>(() => offline.SeatsAsync("t", "PC"));
-        Assert.Null(await broken.LicenceAsync("PC", null));
         Assert.Empty(await broken.SeatsAsync("t", "PC"));
         Assert.Equal(BellaLor.Strings.Api_CodeNotAccepted, (await broken.RedeemAsync("C", "PC", null)).Problem);
         Assert.Equal(BellaLor.Strings.Api_PcNotRenamed, await broken.RenameSeatAsync("t", 1, "n", "PC"));
+    }
+
+    [Theory]
+    [InlineData(200, 42L, false)]
+    [InlineData(404, null, true)]
+    [InlineData(500, null, false)]
+    [InlineData(0, null, false)]
+    public async Task Licence_read_tells_the_servers_none_from_no_answer(int status, long? licenceId, bool none)
+    {
+        var handler = new StubHandler((_, _) => status == 0 ? throw new HttpRequestException("down") : StubHandler.Json(status == 200
+            ? """{"licenceId":42,"productCode":"PRO"}""" : """{"problem":"There is no licence for this computer."}""", (HttpStatusCode)status));
+
+        var (licence, saidNone) = await new AccountApiClient(new HttpClient(handler), Base).LicenceAsync("PC-1", null);
+
+        Assert.Equal((licenceId, none), (licence?.LicenceId, saidNone));
     }
 
     [Fact]

@@ -13,13 +13,16 @@ namespace BellaLor.App.ViewModels;
 /// </summary>
 public sealed class LicenceRungViewModel
 {
-    public LicenceRungViewModel(OfferToShow offer) => Offer = offer;
+    public LicenceRungViewModel(OfferToShow offer, string? buyText = null) => (Offer, BuyText) = (offer, buyText ?? Strings.LicenceStoreDialog_Buy);
 
     public OfferToShow Offer { get; }
 
+    /// <summary>What the row's button says: buy, or renew and upgrade for rungs in those roles.</summary>
+    public string BuyText { get; }
+
     public string PriceText => Offer.PriceText;
 
-    /// <summary>What the list shows for the row, which the dialog draws without a template.</summary>
+    /// <summary>What the list shows for the row, beside its button.</summary>
     public override string ToString() => Offer.Headline.Length > 0 ? $"{Offer.Headline}  {PriceText}" : $"{Offer.VariantCode}  {PriceText}";
 }
 
@@ -63,6 +66,19 @@ public sealed class LicenceStoreViewModel
         Rungs = (await _client.LadderAsync(surface)).Select(offer => new LicenceRungViewModel(offer)).ToList();
     }
 
+    /// <summary>
+    /// Opens the plan's checkout page in the web browser. A ladder offer without one gets it as
+    /// <see cref="OfferClient"/> has it: reported shown, then clicked, whose answer carries the link.
+    /// </summary>
+    public async Task BuyAsync(LicenceRungViewModel row, string surface)
+    {
+        var link = row.Offer.CheckoutUrl;
+        if (link is null && await _client.ShownAsync(row.Offer.VariantId, MachineIdentity.StableComputerId, BuildInfo.ShortVersion, surface: surface) is { } impression)
+            link = await _client.EventAsync(impression, "click");
+        AppLog.Info(LogArea.Licence, $"plan chosen from {surface}: {row.Offer.VariantCode} at {row.PriceText}, checkout {link ?? "none"}");
+        MemberPricesViewModel.Open(link);
+    }
+
     // A rung is the same plan as an offer: its link to pay is the offer's checkout page.
     private static LicenceRungViewModel ToRow(LicenceRung rung) => new(new OfferToShow
     {
@@ -76,5 +92,5 @@ public sealed class LicenceStoreViewModel
         Detail = rung.Detail,
         CheckoutUrl = rung.Url,
         ListPrice = rung.ListPrice,
-    });
+    }, rung.IsRenew ? Strings.LicenceStoreDialog_Renew : rung.IsUpgrade ? Strings.LicenceStoreDialog_Upgrade : null);
 }

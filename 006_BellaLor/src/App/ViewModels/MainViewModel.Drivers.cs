@@ -256,7 +256,7 @@ public partial class MainViewModel
             for (var i = 0; i < rows.Count && !stopped; i++)
             {
                 // The allowance is asked again before every row: each install takes a slot.
-                if (i > 0 && !WithinAllowance(limit, rows.Skip(i).ToList()))
+                if (i > 0 && !WithinAllowance(limit, rows.Skip(i).ToList(), installed))
                 {
                     stopped = true;
                     break;
@@ -282,9 +282,10 @@ public partial class MainViewModel
 
     /// <summary>
     /// The free tier's allowance, counted from the update history; when it is spent the wall lists
-    /// the rows still waiting and nothing is installed.
+    /// the rows still waiting and nothing is installed. Spent part-way through a batch (installed
+    /// given), the batch ends and the licence list says what it came to instead of the wall.
     /// </summary>
-    private bool WithinAllowance(FreeTierLimit limit, IReadOnlyList<DeviceItemViewModel> waiting)
+    private bool WithinAllowance(FreeTierLimit limit, IReadOnlyList<DeviceItemViewModel> waiting, int? installed = null)
     {
         var decision = limit.Check(UpdateHistory.Load(), IsPro);
         if (decision.Allowed) return true;
@@ -292,6 +293,12 @@ public partial class MainViewModel
         _blockedByAllowance++;
         AppLog.Info(LogArea.Licence, $"install stopped by the free allowance: {decision.Verdict}, {decision.UsedToday} today, {decision.UsedThisMonth} this month");
         InstallLine = decision.Message;
+        // A partner's install keeps the wall, whose button opens the partner's purchase page.
+        if (installed is { } done && PartnerLinks.Current.PurchaseLink is null)
+        {
+            new LicenceStoreDialog(new LicenceStoreDialog.AfterRun(done, waiting.Count)) { Owner = Application.Current.MainWindow }.ShowDialog();
+            return false;
+        }
         var items = waiting.Select(d => new AllowanceWall.Withhold(
             d.Name,
             d.AvailableVersion.Length > 0 ? string.Format(Strings.Withheld_Version, d.AvailableVersion) : Strings.Withheld_AnUpdate,

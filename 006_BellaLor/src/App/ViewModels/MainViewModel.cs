@@ -98,16 +98,21 @@ public partial class MainViewModel : ObservableObject
                 AccountStore.ForgetEntitlement();
             }
         }
-        var licence = await client.LicenceAsync(MachineIdentity.StableComputerId, AccountStore.LoadEntitlement()?.Token);
-        // Null is no licence or no answer, which cannot be told apart: the licence last stored stays.
+        var (licence, none) = await client.LicenceAsync(MachineIdentity.StableComputerId, AccountStore.LoadEntitlement()?.Token);
+        // The server's own none forgets the licence stored; no answer keeps it.
         if (licence is not null)
         {
             AccountStore.SaveLicence(licence.LicenceId, licence.ProductCode, licence.ExpiresUtc, licence.Seats, licence.AutoRenews, licence.WindowState);
             AppLog.Info(LogArea.Licence, $"this PC holds licence {licence.LicenceId} ({licence.ProductCode}), {(licence.ExpiresUtc is { } until ? $"until {until:yyyy-MM-dd}" : "no expiry")}");
         }
-        else
+        else if (none)
         {
             AppLog.Info(LogArea.Licence, "the server named no licence for this PC");
+            AccountStore.ForgetLicence();
+        }
+        else
+        {
+            AppLog.Info(LogArea.Licence, "the licence could not be read; the one stored stays");
         }
         NotifyAccountChanged();
     }

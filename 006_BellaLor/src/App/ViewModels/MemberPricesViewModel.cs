@@ -456,7 +456,7 @@ public sealed partial class MemberPricesViewModel : ObservableObject
 
     private static readonly TimeSpan ShowKeptFor = TimeSpan.FromDays(1);
 
-    private static void Open(string? url)
+    internal static void Open(string? url)
     {
         // Only absolute http or https addresses are passed to the shell; anything else returns
         // without a message.

@@ -109,7 +109,7 @@ public partial class CodeDialog : Window
                 AppLog.Warn(LogArea.Code, "the partner's mark is pending: the elevated helper was not started for it");
 
             /* Read back for the log and the summary; null when it cannot be read yet. */
-            var machine = await client.LicenceAsync(computerId, null);
+            var (machine, _) = await client.LicenceAsync(computerId, null);
             AppLog.Info(LogArea.Code, machine is null
                 ? "the seat is claimed but the licence could not be read back yet"
                 : $"this PC now holds licence {machine.LicenceId} ({machine.ProductCode}), " +

@@ -24,6 +24,7 @@ public partial class LicenceStoreDialog
 	public LicenceStoreDialog(AfterRun? afterRun, string surface = "after-batch")
 	{
 		InitializeComponent();
+		Title = Strings.LicenceStoreDialog_Title;
 		_surface = surface;
 
 		// The size depends on what is in the ladder, which is still unknown on the first
@@ -83,6 +84,7 @@ public partial class LicenceStoreDialog
 
 		if (_model.IsUnavailable)
 		{
+			UnavailableText.Text = Strings.LicenceStoreDialog_PricesUnavailable;
 			UnavailableText.Visibility = Visibility.Visible;
 			AppLog.Warn(LogArea.UI, "licence list from " + _surface + " has nothing to show - every arm disabled, or the server did not answer");
 			// With no rungs coming, the reserved height is dropped so the notice sits in a compact
@@ -160,6 +162,11 @@ public partial class LicenceStoreDialog
 
 		// Once the code asks for seats, this window makes way.
 		if (entry.WantsSeats) Close();
+	}
+
+	private async void Buy_Click(object sender, RoutedEventArgs e)
+	{
+		if (sender is FrameworkElement { DataContext: LicenceRungViewModel row }) await _model.BuyAsync(row, _surface);
 	}
 
 	private void Close_Click(object sender, RoutedEventArgs e) => Close();

@@ -439,6 +439,7 @@ public partial class SettingsView : UserControl
         }
         AppLog.Info(LogArea.Licence, thisPc ? "released THIS PC from the licence" : "released another PC from this licence");
         // Releasing this PC changes its own licence, so the model is told to pick that up.
+        if (thisPc) AccountStore.ForgetLicence();
         if (thisPc && Window.GetWindow(this)?.DataContext is MainViewModel model) model.NotifyAccountChanged();
 
         await ShowSeatsAsync();    
