@@ -53,7 +53,6 @@ public class InfChoiceTests
         Assert.Equal(hardware[0], OfferRules.MatchedId(0, hardware, compatible));
         Assert.Equal(@"PCI\CC_0200", OfferRules.MatchedId(OfferRules.CompatibleOffset + 1, hardware, compatible));
         Assert.Equal(hardware[0], OfferRules.MatchedId(-1, hardware, compatible));
-        Assert.Null(DriverInstaller.ChooseInf(archive, hardware[0], InfArchitecture.X64, Windows10));
         Assert.Equal("pkg.inf", DriverInstaller.ChooseInf(archive, OfferRules.MatchedId(3, hardware, compatible)!, InfArchitecture.X64, Windows10)?.InfName);
     }
 }

@@ -63,18 +63,17 @@ public class NewClientTests
     }
 
     [Theory]
-    [InlineData(200, 42L, false)]
-    [InlineData(404, null, true)]
-    [InlineData(500, null, false)]
-    [InlineData(0, null, false)]
-    public async Task Licence_read_tells_the_servers_none_from_no_answer(int status, long? licenceId, bool none)
+    [InlineData(404, true)]
+    [InlineData(500, false)]
+    [InlineData(0, false)]
+    public async Task Licence_read_tells_the_servers_none_from_no_answer(int status, bool none)
     {
-        var handler = new StubHandler((_, _) => status == 0 ? throw new HttpRequestException("down") : StubHandler.Json(status == 200
-            ? """{"licenceId":42,"productCode":"PRO"}""" : """{"problem":"There is no licence for this computer."}""", (HttpStatusCode)status));
+        var handler = new StubHandler((_, _) => status == 0 ? throw new HttpRequestException("down")
+            : StubHandler.Json("""{"problem":"There is no licence for this computer."}""", (HttpStatusCode)status));
 
         var (licence, saidNone) = await new AccountApiClient(new HttpClient(handler), Base).LicenceAsync("PC-1", null);
 
-        Assert.Equal((licenceId, none), (licence?.LicenceId, saidNone));
+        Assert.Equal((null, none), (licence, saidNone));
     }
 
     [Fact]

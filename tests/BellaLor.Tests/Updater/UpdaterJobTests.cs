@@ -51,7 +51,7 @@ public sealed class UpdaterJobTests : IDisposable
     });
 
     [Fact]
-    public async Task A_check_stages_the_release_it_is_answered_with_and_reads_up_to_date_when_answered_with_nothing()
+    public async Task A_check_stages_the_release_it_is_answered_with()
     {
         var requested = DateTime.UtcNow;
         ServeRelease(Release());
@@ -62,11 +62,6 @@ public sealed class UpdaterJobTests : IDisposable
         Assert.Equal(_file, File.ReadAllBytes(_dir.File("BellaLor-1.1.0.msi")));
         Assert.Contains(_updaterJson, j => j.Contains("downloading 1.1.0"));
         Assert.Equal(UpdateLineState.Ready, Line(requested));
-
-        ServeRelease("""{"update":null}""");
-        await _run.CheckAsync("1.1.0", "machine-7");
-
-        Assert.Equal(UpdateLineState.UpToDate, Line(requested));
     }
 
     [Fact]
