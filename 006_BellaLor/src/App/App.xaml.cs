@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -34,6 +33,7 @@ public partial class App : Application
     internal ElevatedBroker? Broker => _broker;
     private TrayPresence? _tray;
     private DispatcherTimer? _snapshotTimer;
+    private readonly DateTime _startedUtc = DateTime.UtcNow;
 
     protected override void OnStartup(StartupEventArgs e)
     {
@@ -86,7 +86,7 @@ public partial class App : Application
     {
         // The updater has a release to install and asks the app to step aside; a request left
         // from before this start is not this run's.
-        if (UpdateState.InstallImminent && File.GetLastWriteTimeUtc(UpdatePaths.CloseRequest) >= Process.GetCurrentProcess().StartTime.ToUniversalTime())
+        if (UpdateState.InstallImminent && File.GetLastWriteTimeUtc(UpdatePaths.CloseRequest) >= _startedUtc)
         {
             AppLog.Info(LogArea.Launch, "the updater is about to install; closing");
             _snapshotTimer?.Stop();
