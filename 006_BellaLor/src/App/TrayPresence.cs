@@ -95,7 +95,7 @@ public sealed class TrayPresence : IDisposable
         _window.Show();
         // Shown first, then un-minimised, then activated, so a window left minimised comes to the
         // front.
-        _window.WindowState = WindowState.Normal;
+        if (_window.WindowState == WindowState.Minimized) _window.WindowState = WindowState.Normal;
         _window.Activate();
     }
 

@@ -196,8 +196,8 @@ internal sealed class Api
             var requests = 0;
             var fruitless = 0;
             Exception? stalled = null;
-            // A size of zero or less means the manifest gave none. The loop then makes exactly one
-            // open-ended request, and any size on disk counts as complete.
+            // A size of zero or less means the manifest gave none. The loop then makes open-ended
+            // requests until one returns normally, and the size on disk then counts as complete.
             while (expectedBytes <= 0 || from < expectedBytes)
             {
                 if (attempt.IsCancellationRequested)
@@ -274,7 +274,7 @@ internal sealed class Api
 
             // The marker is removed only once the file is complete, so an incomplete file always
             // keeps its owner for the next run.
-            if (expectedBytes <= 0 || have == expectedBytes)
+            if (expectedBytes <= 0 ? fruitless < FruitlessChunks && !attempt.IsCancellationRequested : have == expectedBytes)
             {
                 Discard(MarkerFor(toPath));
                 var tail = startedFrom > 0

@@ -244,6 +244,7 @@ public sealed partial class DeviceItemViewModel : ObservableObject
         OnPropertyChanged(nameof(IsNoDriverFound));
         OnPropertyChanged(nameof(NoneInCatalogueNote));
         OnPropertyChanged(nameof(ListOrder));
+        RefreshStages();
     }
 
     /// <summary>

@@ -197,8 +197,9 @@ public sealed partial class MemberPricesViewModel : ObservableObject
         // A read that could not be used shows the same as no offer at all.
         if (offers is null)
         {
-            // The fetch time and the disk copy are left as they were, so the next refresh outside
-            // an open tries again.
+            // The fetch time is cleared and the disk copy left as it was, so the next refresh
+            // outside an open tries again.
+            _fetchedUtc = null;
             Show(Array.Empty<MemberOffer>());
             return;
         }

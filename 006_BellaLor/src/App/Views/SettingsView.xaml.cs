@@ -37,7 +37,13 @@ public partial class SettingsView : UserControl
         Loaded += (_, _) => { Watch(); Refresh(); };
         IsVisibleChanged += (_, e) =>
         {
-            if (e.NewValue is true) { Refresh(); return; }
+            if (e.NewValue is true)
+            {
+                Refresh();
+                // A check still pending is polled again.
+                if (_updateRequestedUtc is not null && _updateTimer is not null) { _updateTimer.Tick += UpdateTimer_Tick; _updateTimer.Start(); }
+                return;
+            }
             // Hiding stops polling and forgets an earlier failed start. The next show then begins
             // with the normal sentence.
             StopUpdateTimer();
@@ -431,7 +437,10 @@ public partial class SettingsView : UserControl
 
         SeatsMessage.Text = Strings.SettingsView_SeatReleasing;
         SeatsMessage.Visibility = Visibility.Visible;
-        var problem = await new AccountApiClient(Http).ReleaseSeatAsync(token, seatId, machineId);
+        string? problem;
+        try { problem = await new AccountApiClient(Http).ReleaseSeatAsync(token, seatId, machineId); }
+        // Offline reads as the other seat calls report it.
+        catch (HttpRequestException) { problem = Strings.Api_Offline; }
         if (problem is not null)
         {
             SeatsMessage.Text = problem;   
