@@ -180,44 +180,50 @@ public sealed partial class DriverUploader
             }
 
             if (!existedBefore) archived++;
-            UploadVerdict asked = await _client.AskAsync(
-                Ask(device, facts, identity, outcome.Bytes, dryRun: false, outcome.ArchiveName), ct);
-
-            if (asked.Accepted && asked.IntakeId is { } intakeId)
+            try
             {
-                // Hashed while the archive still exists; the server checks the stored bytes
-                // against it.
-                string md5 = FileMd5(outcome.ZipPath);
-                UploadReceipt receipt = await _client.SendAsync(intakeId, outcome.ZipPath, md5, ct);
-                if (receipt.Stored)
+                UploadVerdict asked = await _client.AskAsync(
+                    Ask(device, facts, identity, outcome.Bytes, dryRun: false, outcome.ArchiveName), ct);
+
+                if (asked.Accepted && asked.IntakeId is { } intakeId)
                 {
-                    uploaded++;
-                    // The ceiling uses the byte count the server reports as stored, not the local
-                    // archive size or the estimate.
-                    bytes += receipt.Bytes;
-                    resolved.Add(key);
-                    AppLog.Info(LogArea.Upload, $"uploaded {name} as #{intakeId}, {DriverArchiver.Size(receipt.Bytes)}");
+                    // Hashed while the archive still exists; the server checks the stored bytes
+                    // against it.
+                    string md5 = FileMd5(outcome.ZipPath);
+                    UploadReceipt receipt = await _client.SendAsync(intakeId, outcome.ZipPath, md5, ct);
+                    if (receipt.Stored)
+                    {
+                        uploaded++;
+                        // The ceiling uses the byte count the server reports as stored, not the local
+                        // archive size or the estimate.
+                        bytes += receipt.Bytes;
+                        resolved.Add(key);
+                        AppLog.Info(LogArea.Upload, $"uploaded {name} as #{intakeId}, {DriverArchiver.Size(receipt.Bytes)}");
+                    }
+                    else
+                    {
+                        deferred++;
+                        // Not resolved: nothing was stored, so the next pass tries again.
+                        AppLog.Warn(LogArea.Upload, $"upload of {name} (#{intakeId}) did not complete: {receipt.Reason}");
+                    }
                 }
                 else
                 {
-                    deferred++;
-                    // Not resolved: nothing was stored, so the next pass tries again.
-                    AppLog.Warn(LogArea.Upload, $"upload of {name} (#{intakeId}) did not complete: {receipt.Reason}");
+                    // Refused after the archiving, for a reason the dry run could not foresee - or
+                    // undecided. Only a verdict resolves.
+                    AppLog.Info(LogArea.Upload, $"refused after archiving: {name} - {asked.Verdict}: {asked.Reason}");
+                    // The second refusal is remembered like the first, but an undecided answer is
+                    // neither resolved nor counted as deferred.
+                    if (!asked.Undecided) resolved.Add(key);
                 }
             }
-            else
+            finally
             {
-                // Refused after the archiving, for a reason the dry run could not foresee - or
-                // undecided. Only a verdict resolves.
-                AppLog.Info(LogArea.Upload, $"refused after archiving: {name} - {asked.Verdict}: {asked.Reason}");
-                // The second refusal is remembered like the first, but an undecided answer is
-                // neither resolved nor counted as deferred.
-                if (!asked.Undecided) resolved.Add(key);
+                // Tidy runs after every outcome that got as far as archiving, stored or not, and
+                // after a failure or cancellation on the way; a failed archive skips it through the
+                // continue above.
+                Tidy(outcome.ZipPath, existedBefore, outcome.ArchiveName);
             }
-
-            // Tidy runs after every outcome that got as far as archiving, stored or not; a failed
-            // archive skips it through the continue above.
-            Tidy(outcome.ZipPath, existedBefore, outcome.ArchiveName);
         }
 
         // What is stored is just the keys, pruned to the drivers still on this machine: the

@@ -117,9 +117,10 @@ public sealed class ElevatedBroker : IAsyncDisposable
             return true; // the pipe itself can still have gone - SendAsync reports that when the exchange fails
         }
 
-        // Cleared here so a reason left from an earlier attempt is not shown after a later,
-        // different outcome.
+        // Cleared here so a reason or a refusal left from an earlier attempt is not shown after a
+        // later, different outcome.
         StartFailure = null;
+        ElevationDeclined = false;
 
         // no helper in the folder means there is nothing to start at all, however much the user approves - the file is missing before anyone is asked
         if (!File.Exists(HelperPath))
@@ -147,7 +148,11 @@ public sealed class ElevatedBroker : IAsyncDisposable
 
         try
         {
+            // The handle of a helper started earlier is let go once Start has replaced it; a start
+            // that throws keeps it, so the check above can still read it.
+            var earlier = _helper;
             _helper = System.Diagnostics.Process.Start(start);
+            earlier?.Dispose();
             ElevationDeclined = false;
         }
         catch (System.ComponentModel.Win32Exception refused) when (refused.NativeErrorCode == 1223)

@@ -156,9 +156,10 @@ public static class MachineIdentity
         try
         {
             using var searcher = new ManagementObjectSearcher("SELECT " + property + " FROM " + className);
+            using var results = searcher.Get();
             // Only the first instance with a non-blank value counts; on a multi-CPU machine that
             // is the first processor WMI lists.
-            foreach (ManagementObject instance in searcher.Get())
+            foreach (ManagementObject instance in results)
             {
                 // Every enumerated ManagementObject is disposed, including ones skipped for a
                 // blank value.

@@ -125,9 +125,10 @@ namespace BellaLor.Core
                 Description = description
             }, cancellationToken).ConfigureAwait(false);
 
-            // Protection is taken from the response before the elevation check, so a declined
-            // request also updates this value.
-            LastKnownProtection = response.Protection;
+            // Protection is taken from the response only when elevation was not declined, so a
+            // declined request leaves the last known value as it was.
+            if (!broker.ElevationDeclined)
+                LastKnownProtection = response.Protection;
 
             if (broker.ElevationDeclined)
                 return new RestorePointOutcome(RestorePointResult.ElevationDeclined, Strings.RestorePoint_NeedsApproval);

@@ -175,6 +175,7 @@ public sealed class SupportRequestStore
 
     private List<TrackedRequest> Load()
     {
+        _unreadable = false;
         try
         {
             if (!File.Exists(_path))
@@ -189,13 +190,20 @@ public sealed class SupportRequestStore
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
         {
             AppLog.Warn(LogArea.Support, "could not read the request list: " + ex.Message);
-            // A corrupt or unreadable file reads as empty, and the next Save overwrites it.
+            // A corrupt or unreadable file reads as empty. The next Save overwrites a corrupt one,
+            // but leaves an unreadable one as it is, so the requests it holds are not lost.
+            _unreadable = ex is not JsonException;
             return new List<TrackedRequest>();
         }
     }
 
     private void Save(List<TrackedRequest> all)
     {
+        if (_unreadable)
+        {
+            return;
+        }
+
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
@@ -214,6 +222,8 @@ public sealed class SupportRequestStore
     }
 
     private readonly string _path;
+    /// <summary>Set by Load when the file was there but could not be read; Save then writes nothing.</summary>
+    private bool _unreadable;
     /// <summary>
     /// Web defaults give camelCase names and case-insensitive reading.
     /// </summary>

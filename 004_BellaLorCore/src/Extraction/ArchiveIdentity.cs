@@ -113,7 +113,7 @@ public static class ArchiveIdentity
     }
 
     private static string Strip(string line, string common)
-        => common.Length == 0 ? line : line.Replace(common, "", StringComparison.OrdinalIgnoreCase);
+        => common.Length == 0 || !line.StartsWith(common, StringComparison.OrdinalIgnoreCase) ? line : line[common.Length..];
 
     private static bool IsExcluded(string path)
     {

@@ -88,6 +88,10 @@ public class JobTests
         Assert.Equal(("Printer", SupportState.AwaitingThem, 2), (thread.Subject, thread.State, thread.Unread));
         store.MarkRead("t1");
         Assert.Equal(0, store.UnreadTotal());
+
+        using (new FileStream(dir.File("requests.json"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            store.Add("t2", "Camera", SupportCategory.Question, DateTime.UtcNow);
+        Assert.Equal("t1", store.All().Single().Id);
     }
 
     [Fact]
