@@ -65,7 +65,7 @@ public static class AuthenticodeHash
             return false;
 
         int peOffset = BinaryPrimitives.ReadInt32LittleEndian(file[60..]);
-        if (peOffset < 0 || peOffset + 24 > file.Length)
+        if (peOffset < 0 || peOffset > file.Length - 24)
             return false;
 
         if (file[peOffset] != 'P' || file[peOffset + 1] != 'E' || file[peOffset + 2] != 0 || file[peOffset + 3] != 0)

@@ -233,15 +233,15 @@ public sealed class InfPackage
     internal static string Normalize(string hwid) => hwid.Trim().ToUpperInvariant();
 
     /// <summary>
-    /// `NTx86`, `NTAMD64.10.0`, `NTAMD64.10.0...16299`, `NT.10.0.22000`.
+    /// `NTx86`, `NTAMD64.10.0`, `NTAMD64.10.0...16299`, `NT.10.0.1..22000`.
     /// </summary>
     public static (InfArchitecture Architecture, long MinOsBuild) ParseDecoration(string decoration)
     {
         if (decoration.Length == 0) return (InfArchitecture.Any, 0);
 
-        // RemoveEmptyEntries collapses "..." so "NTAMD64.10.0...16299" yields NTAMD64, 10, 0,
-        // 16299.
-        var parts = decoration.Split('.', StringSplitOptions.RemoveEmptyEntries);
+        // Fields are positional: architecture, major, minor, product type, suite mask, build, so
+        // "NTAMD64.10.0...16299" yields NTAMD64, 10, 0, "", "", 16299.
+        var parts = decoration.Split('.');
         if (parts.Length == 0) return (InfArchitecture.Any, 0);
 
         // An unrecognized prefix is treated like plain "NT", as Any.
@@ -256,11 +256,10 @@ public sealed class InfPackage
             _ => InfArchitecture.Any,
         };
 
-        // Non-numeric parts are dropped, so later numbers shift into earlier slots. Numbers after
-        // the third are ignored.
+        // An empty or non-numeric field reads as 0 and keeps its slot. Product type and suite mask
+        // are ignored.
         var numeric = parts.Skip(1)
-            .Where(p => p.Length > 0 && p.All(char.IsDigit))
-            .Select(p => long.Parse(p, CultureInfo.InvariantCulture))
+            .Select(p => p.Length > 0 && p.All(char.IsDigit) ? long.Parse(p, CultureInfo.InvariantCulture) : 0)
             .ToArray();
 
         // Major is scaled by 10^10, minor by 10^8, and build is added as is. "NTAMD64.10.0" gives
@@ -270,8 +269,8 @@ public sealed class InfPackage
         {
             0 => 0,
             1 => numeric[0] * 10_000_000_000,
-            2 => numeric[0] * 10_000_000_000 + numeric[1] * 100_000_000,
-            _ => numeric[0] * 10_000_000_000 + numeric[1] * 100_000_000 + numeric[2],
+            < 5 => numeric[0] * 10_000_000_000 + numeric[1] * 100_000_000,
+            _ => numeric[0] * 10_000_000_000 + numeric[1] * 100_000_000 + numeric[4],
         };
 
         return (arch, minOs);

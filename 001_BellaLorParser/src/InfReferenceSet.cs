@@ -52,7 +52,7 @@ public sealed class InfReferenceSet
         {
             if (!state._paths.TryGetValue(name, out var path)) return null;
             try { return InfDocument.Parse(File.ReadAllBytes(path)); }
-            catch (IOException) { return null; } // unreadable here is merely absent, not an error
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return null; } // unreadable here is merely absent, not an error
         }, this);
     }
 

@@ -188,7 +188,7 @@ public sealed class CopyFilesResolver
             if (any is not null)
             {
                 foreach (string v in Variants(any, need))
-                    Walk(any, "<inbox>", v, files, external, unresolved, visited, fromReference: true);
+                    Walk(any, "<inbox>" + need, v, files, external, unresolved, visited, fromReference: true);
                 found = true;
             }
             if (!found)

@@ -85,6 +85,26 @@ public class ArchiveReaderTests
         Assert.Contains("pkgx64.sys", result.CatalogMemberNames);
     }
 
+    [Fact]
+    public void Read_with_signatures_rules_a_file_whose_pe_header_offset_lies_past_its_end_not_in_catalog()
+    {
+        using var dir = new TempDir();
+        var zip = new TestPackage { Catalog = CatalogKind.NotListingSys }.Write(dir.Path);
+        var sys = Pe(0x8664);
+        BitConverter.TryWriteBytes(sys.AsSpan(0x3C), int.MaxValue - 8);
+        using (var archive = ZipFile.Open(zip, ZipArchiveMode.Update))
+        {
+            archive.GetEntry("pkgx64.sys")!.Delete();
+            using var stream = archive.CreateEntry("pkgx64.sys").Open();
+            stream.Write(sys);
+        }
+
+        var result = ArchiveReader.Read(zip, true);
+
+        Assert.True(result.Ok, result.FailureDetail);
+        Assert.Contains(result.Signatures, s => s is { FileName: "pkgx64.sys", Status: SignatureStatus.NotInCatalog });
+    }
+
     [Theory]
     [InlineData(CatalogKind.NotListingSys, null, "pkgx64.sys", SignatureStatus.NotInCatalog)]
     [InlineData(CatalogKind.None, null, "", SignatureStatus.NoCatalogDeclared)]

@@ -30,13 +30,19 @@ public class CopyFilesResolverTests
     {
         using var inbox = new TempDir();
         File.WriteAllText(inbox.File("machine.inf"), "[Inbox.Install]\nCopyFiles = @inbox.sys\n");
-        var resolver = new CopyFilesResolver(Primary, new Dictionary<string, InfDocument> { ["helper.inf"] = Helper }, InfReferenceSet.Load(inbox.Path));
+        File.WriteAllText(inbox.File("denied.inf"), "");
+        var reference = InfReferenceSet.Load(inbox.Path);
+        File.Delete(inbox.File("denied.inf"));
+        Directory.CreateDirectory(inbox.File("denied.inf"));
+        var resolver = new CopyFilesResolver(Primary, new Dictionary<string, InfDocument> { ["helper.inf"] = Helper }, reference);
 
         var r = resolver.Resolve("Install", InfArchitecture.X64, 0);
 
         Assert.Equal(["own.sys", "shared.dll", "shared64.dll"], r.Files.Order());
         Assert.Equal(["inbox.sys"], r.ExternalFiles);
         Assert.True(r.IsComplete);
+        // The fallback reads every listed INF; one that can no longer be read (a folder took its place) is absent.
+        Assert.Equal(["Nowhere.Install"], resolver.Resolve("Lonely", InfArchitecture.X64, 0).UnresolvedNeeds);
     }
 
     [Fact]

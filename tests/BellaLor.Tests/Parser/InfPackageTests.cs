@@ -9,7 +9,8 @@ public class InfPackageTests
     [InlineData("NTamd64", InfArchitecture.X64, 0L)]
     [InlineData("ntx86.10.0", InfArchitecture.X86, 100_000_000_000L)]
     [InlineData("NTAMD64.10.0...16299", InfArchitecture.X64, 100_000_016_299L)]
-    [InlineData("NT.10.0.22000", InfArchitecture.Any, 100_000_022_000L)]
+    [InlineData("NT.10.0.1..22000", InfArchitecture.Any, 100_000_022_000L)]
+    [InlineData("NTamd64.10.0.3", InfArchitecture.X64, 100_000_000_000L)]
     public void ParseDecoration_reads_architecture_and_os_floor(string decoration, InfArchitecture arch, long minOs)
     {
         Assert.Equal((arch, minOs), InfPackage.ParseDecoration(decoration));
