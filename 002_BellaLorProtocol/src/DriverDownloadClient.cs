@@ -183,7 +183,8 @@ public sealed class DriverDownloadClient
 
 		var partial = destinationPath + ".part";
 		// Directory.CreateDirectory does nothing when the folder already exists.
-		Directory.CreateDirectory(Path.GetDirectoryName(destinationPath)!);
+		var folder = Path.GetDirectoryName(destinationPath);
+		if (!string.IsNullOrEmpty(folder)) Directory.CreateDirectory(folder);
 		LastDownloadUrl = package.Url;
 
 		try
@@ -323,6 +324,8 @@ public sealed class DriverDownloadClient
 		// CDN GET streams with ResponseHeadersRead.
 		var direct = await _http.PostAsync(package.Url, BuildDownloadForm(package, identity), cancellationToken)
 			.ConfigureAwait(false);
+		// A refused answer is released before EnsureSuccessStatusCode throws.
+		if (!direct.IsSuccessStatusCode) direct.Dispose();
 		direct.EnsureSuccessStatusCode();
 
 		if (!package.FromCdn)
@@ -330,8 +333,9 @@ public sealed class DriverDownloadClient
 
 		// For CDN packages the first response is a text answer, not the file, so it is read and
 		// disposed.
-		var answer = TagReader.ReadFrom(await direct.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false), "url");
-		direct.Dispose();
+		string answer;
+		using (direct)
+			answer = TagReader.ReadFrom(await direct.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false), "url");
 
 		var url = answer.Trim();
 
@@ -348,6 +352,7 @@ public sealed class DriverDownloadClient
 		LastDownloadUrl = url;
 		var file = await _http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, cancellationToken)
 			.ConfigureAwait(false);
+		if (!file.IsSuccessStatusCode) file.Dispose();
 		file.EnsureSuccessStatusCode();
 		return file;
 	}

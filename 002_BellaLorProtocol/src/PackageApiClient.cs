@@ -179,13 +179,15 @@ public sealed class PackageApiClient
 					return PackageDownloadResult.NotFound;
 
 				case HttpStatusCode.Unauthorized:
-				case HttpStatusCode.ServiceUnavailable:
 					LastError = $"HTTP {(int)response.StatusCode} {response.ReasonPhrase}";
 					return PackageDownloadResult.NotPermitted;
 
 				default:
 					if (!response.IsSuccessStatusCode)
 					{
+						// A 416 to the Range means the partial already reaches the end of the file (its
+						// move failed last time), so it goes and the next call fetches the package whole.
+						if (response.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable) { TryDelete(partial); TryDelete(validatorPath); }
 						LastError = $"HTTP {(int)response.StatusCode} {response.ReasonPhrase}";
 						return PackageDownloadResult.NetworkError;
 					}

@@ -108,12 +108,15 @@ public sealed class PhpArray : PhpNode
 
 	public PhpArray Add(PhpKey key, double value) => Add(key, PhpNode.Double(value));
 
-	/// <summary>Adds the value under the next integer key, the count of items so far.</summary>
+	/// <summary>
+	/// Adds the value under the next integer key: the count of items so far, or one past the
+	/// largest integer key when that is higher.
+	/// </summary>
 	public PhpArray AddIndexed(PhpNode value)
 	{
 		// Counts every item, string keys included, so after two string keys the next index is 2,
-		// not 0.
-		Items.Add((PhpKey.Of((long)Items.Count), value));
+		// not 0; after Add(1, ...) it is 2, not a second 1.
+		Items.Add((PhpKey.Of(Items.Where(i => !i.Key.IsString).Select(i => i.Key.IntKey + 1).Append(Items.Count).Max()), value));
 		return this;
 	}
 }
@@ -171,7 +174,8 @@ public static class PhpSerializer
 			}
 			else
 			{
-				Ascii(FormatInt(key.IntKey), output);
+				// A key is i: at any size: PHP takes no double as a key.
+				Ascii($"i:{key.IntKey.ToString(CultureInfo.InvariantCulture)};", output);
 			}
 
 			// Recursive, so nested arrays are written inline; a cycle among arrays would not end.
@@ -202,8 +206,14 @@ public static class PhpSerializer
 			// from the implementation: a 64-bit value outside int range serializes as a double.
 			: $"d:{value.ToString(CultureInfo.InvariantCulture)};";
 
+	/// <summary>
+	/// The shortest text that reads back as the same double, as PHP writes it; infinity and NaN as
+	/// PHP spells them, d:INF;, d:-INF; and d:NAN;.
+	/// </summary>
 	internal static string FormatDouble(double value)
-		=> $"d:{value.ToString("F4", CultureInfo.InvariantCulture)};";
+		=> double.IsFinite(value)
+			? $"d:{value.ToString("R", CultureInfo.InvariantCulture)};"
+			: $"d:{(double.IsNaN(value) ? "NAN" : value > 0 ? "INF" : "-INF")};";
 
 	private static void Ascii(string text, Stream output)
 	{

@@ -78,5 +78,7 @@ public class RuleTests
     {
         var root = new PhpArray().Add("é", "ü").Add(PhpKey.Of(0), 5000000000L).Add("n", PhpNode.Null).Add("b", true);
         Assert.Equal("a:4:{s:2:\"é\";s:2:\"ü\";i:0;d:5000000000;s:1:\"n\";N;s:1:\"b\";b:1;}", PhpSerializer.SerializeToString(root));
+        var doubles = new PhpArray().Add(0, 0.12345).Add(1, 1e-5).Add(2, double.NegativeInfinity);
+        Assert.Equal("a:3:{i:0;d:0.12345;i:1;d:1E-05;i:2;d:-INF;}", PhpSerializer.SerializeToString(doubles));
     }
 }

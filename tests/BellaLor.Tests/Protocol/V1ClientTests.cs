@@ -57,6 +57,7 @@ public class V1ClientTests
         var handler = new StubHandler((request, _) =>
         {
             Assert.Equal("/api/v1/package/77", request.RequestUri!.AbsolutePath);
+            if (request.Headers.Range!.ToString() == "bytes=5000-") return new HttpResponseMessage(HttpStatusCode.RequestedRangeNotSatisfiable);
             Assert.Equal("bytes=2000-", request.Headers.Range!.ToString());
             Assert.Equal(etag, request.Headers.IfRange!.EntityTag!.Tag);
             var reply = new HttpResponseMessage(HttpStatusCode.PartialContent) { Content = new ByteArrayContent(whole[2000..]) };
@@ -69,6 +70,12 @@ public class V1ClientTests
         Assert.Equal(PackageDownloadResult.Ok, result);
         Assert.Equal(whole, File.ReadAllBytes(dest));
         Assert.False(File.Exists(dest + ".part.etag"));
+
+        // A whole partial, left by a move that failed, gets a 416 and is dropped so the next call starts over.
+        File.WriteAllBytes(dest + ".part", whole);
+        File.WriteAllText(dest + ".part.etag", etag);
+        Assert.Equal(PackageDownloadResult.NetworkError, await new PackageApiClient(new HttpClient(handler), Base, "k").DownloadAsync(77, dest));
+        Assert.False(File.Exists(dest + ".part"));
     }
 
     [Theory]
