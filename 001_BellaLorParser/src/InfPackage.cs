@@ -242,7 +242,6 @@ public sealed class InfPackage
         // Fields are positional: architecture, major, minor, product type, suite mask, build, so
         // "NTAMD64.10.0...16299" yields NTAMD64, 10, 0, "", "", 16299.
         var parts = decoration.Split('.');
-        if (parts.Length == 0) return (InfArchitecture.Any, 0);
 
         // An unrecognized prefix is treated like plain "NT", as Any.
         var arch = parts[0].ToLowerInvariant() switch

@@ -153,7 +153,6 @@ public sealed class ElevatedBroker : IAsyncDisposable
             var earlier = _helper;
             _helper = System.Diagnostics.Process.Start(start);
             earlier?.Dispose();
-            ElevationDeclined = false;
         }
         catch (System.ComponentModel.Win32Exception refused) when (refused.NativeErrorCode == 1223)
         {

@@ -125,13 +125,12 @@ namespace BellaLor.Core
                 Description = description
             }, cancellationToken).ConfigureAwait(false);
 
-            // Protection is taken from the response only when elevation was not declined, so a
-            // declined request leaves the last known value as it was.
-            if (!broker.ElevationDeclined)
-                LastKnownProtection = response.Protection;
-
             if (broker.ElevationDeclined)
                 return new RestorePointOutcome(RestorePointResult.ElevationDeclined, Strings.RestorePoint_NeedsApproval);
+
+            // Protection is taken from the response only past the elevation check, so a declined
+            // request leaves the last known value as it was.
+            LastKnownProtection = response.Protection;
 
             // An empty message from the helper falls back to the localised default for each
             // status.
