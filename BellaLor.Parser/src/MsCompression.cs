@@ -89,7 +89,7 @@ public static class MsCompression
             if (src < 0) return null;
 
             buffer = new OFSTRUCT { cBytes = (byte)Marshal.SizeOf<OFSTRUCT>() };
-            dst = LZOpenFileW(destPath, ref buffer, (ushort)(OF_CREATE | OF_WRITE));
+            dst = LZOpenFileW(destPath, ref buffer, OF_CREATE | OF_WRITE);
             if (dst < 0) return null;
 
             var written = LZCopy(src, dst);
