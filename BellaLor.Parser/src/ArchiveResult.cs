@@ -68,12 +68,12 @@ public sealed class ArchiveResult
                 .Where(n => n.Length > 0).ToList();
 
             // The architectures present in the packages' requirement keys.
-            var coveredArchs = Packages.SelectMany(p => p.Requirements.Keys.Select(k => k.Arch))
+            var requiredArchs = Packages.SelectMany(p => p.Requirements.Keys.Select(k => k.Arch))
                 .Distinct().ToList();
             var covered = new HashSet<InfArchitecture>();
             // Only architectures named in some requirement key are considered; packages without
             // requirements add none.
-            foreach (var arch in coveredArchs)
+            foreach (var arch in requiredArchs)
             {
                 // Every file the packages' install sections reference for this arch,
                 // checked against the per-file verdicts.
