@@ -114,7 +114,7 @@ public sealed class InfPackage
         // An ID repeated with the same kind, architecture and minimum build should map to one
         // install section. When it maps to several, the first declared one is kept and the
         // conflict is reported.
-        var runtimeHardwareIds = hwids.GroupBy(h => (h.Hwid, h.Kind, h.Architecture, h.MinOsBuild)).Select(g =>
+        var distinctHardwareIds = hwids.GroupBy(h => (h.Hwid, h.Kind, h.Architecture, h.MinOsBuild)).Select(g =>
         {
             // GroupBy keeps source order inside each group, so First is the earliest declared
             // entry.
@@ -128,7 +128,7 @@ public sealed class InfPackage
             return winner;
         }).ToList();
 
-        if (runtimeHardwareIds.Count == 0) warnings.Add("no hardware IDs found");
+        if (distinctHardwareIds.Count == 0) warnings.Add("no hardware IDs found");
         // Guarantees Targets is never empty. An INF with no usable models is reported as Any,
         // build 0.
         if (targets.Count == 0) targets.Add(new InfTarget(InfArchitecture.Any, 0, ""));
@@ -139,7 +139,7 @@ public sealed class InfPackage
 
         // Requirements follow the install sections the hardware IDs actually use, per
         // architecture and minimum OS build.
-        foreach (var group in runtimeHardwareIds.Where(h => h.InstallSection.Length > 0)
+        foreach (var group in distinctHardwareIds.Where(h => h.InstallSection.Length > 0)
                                                 .GroupBy(h => (h.InstallSection, h.Architecture, h.MinOsBuild)))
         {
             var (section, arch, minOs) = group.Key;
@@ -163,7 +163,7 @@ public sealed class InfPackage
             DriverVersion = driverVer.DriverVersion,
             DriverDate = driverVer.Date,
             VersionKey = PackVersion(driverVer.DriverVersion),
-            HardwareIds = runtimeHardwareIds,
+            HardwareIds = distinctHardwareIds,
             Targets = [.. targets],
             Requirements = requirements,
             CopiedFileNames = copied,
