@@ -366,7 +366,7 @@ public static class ArchiveReader
 	{
 		// `-2146762495` CERT_E_UNTRUSTEDROOT: signature and hash both fine, only the chain.
 		// `-2146762487` CERT_E_CHAINING: a SELF-signed catalog's chain cannot complete.
-		// `-1` is a non-Authenticode signer — the NativeAOT path — distinct from every code (AD-013, AD-015).
+		// `-1` is a non-Authenticode signer — the NativeAOT path — distinct from every code.
 		return catalog.Failure == null
 			&& (catalog.TrustResult is 0 or -2146762495 or -2146762487 or -1);
 	}
