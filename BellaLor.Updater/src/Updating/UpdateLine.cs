@@ -6,7 +6,7 @@ public static class UpdateLine
     {
         // A report counts as fresh only if it is no older than the pending request; with no
         // request, any report counts. A null report is never fresh.
-        bool fresh = updater is not null && requestedUtc is { } requestedUtc1 ? updater.AtUtc >= requestedUtc1 : updater is not null;
+        bool fresh = updater is not null && requestedUtc is { } requested ? updater.AtUtc >= requested : updater is not null;
         // While a requested check has no fresh report, elapsed time decides: under patience shows
         // Checking, at or past it NoAnswer.
         if (requestedUtc is { } req && !fresh)
