@@ -87,8 +87,8 @@ public sealed class CatalogueApiClient(HttpClient http, string? baseUrl = null)
     }
 
     /// <summary>
-    /// The 5000 offset used for MatchedIdRank is repeated in the WindowsWouldKeepWhatItHas call;
-    /// both places must change together.
+    /// The <see cref="OfferRules.CompatibleOffset"/> used for MatchedIdRank is repeated in the
+    /// WindowsWouldKeepWhatItHas call.
     /// </summary>
     private static DriverMatch ToMatch(DriverCandidateDto c, ScannedDevice device, int osBuild)
     {
@@ -107,13 +107,13 @@ public sealed class CatalogueApiClient(HttpClient http, string? baseUrl = null)
             Version = c.Version,
             DriverDateRaw = driverDateIso,
             IsSigned = c.IsSigned,
-            MatchedIdRank = c.ViaCompatibleId ? c.Rank + 5000 : c.Rank,
+            MatchedIdRank = c.ViaCompatibleId ? c.Rank + OfferRules.CompatibleOffset : c.Rank,
             // A device without a driver is always offered; otherwise the candidate must be an
             // upgrade over the installed driver and Windows must not keep what the device has.
             UpdateAvailable = device.HasNoDriver
                 || (DriverVersionComparer.IsUpgrade(device.DriverVersion, device.DriverDate, c.Version,
                         driverDateIso, device.IsStandardDriver, osBuild)
-                    && !OfferRules.WindowsWouldKeepWhatItHas(c.ViaCompatibleId ? c.Rank + 5000 : c.Rank,
+                    && !OfferRules.WindowsWouldKeepWhatItHas(c.ViaCompatibleId ? c.Rank + OfferRules.CompatibleOffset : c.Rank,
                         device.MatchingDeviceId, device.HardwareIds, device.CompatibleIds)),
             Reliability = new ReliabilityStats
             {
