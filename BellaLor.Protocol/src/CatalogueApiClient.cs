@@ -148,8 +148,8 @@ public sealed class CatalogueApiClient(HttpClient http, string? baseUrl = null)
                 Hwids = considered.Select(d => new
                 {
                     d.Hmd5,
-                    HardwareIds = (IReadOnlyList<string>)d.HardwareIds,
-                    CompatibleIds = (IReadOnlyList<string>)d.CompatibleIds
+                    HardwareIds = d.HardwareIds,
+                    CompatibleIds = d.CompatibleIds
                 })
             };
             using var response = await http.PostAsJsonAsync(_endpoint, source, Json, ct).ConfigureAwait(false);
