@@ -72,11 +72,11 @@ public sealed record LicenceSeat
             }
             else
             {
-                string str = ComputerId;
-                // Worked example: a 10-char id "ABCD123456" gives num = 4, and Substring(4, 6)
+                string id = ComputerId;
+                // Worked example: a 10-char id "ABCD123456" gives start = 4, and Substring(4, 6)
                 // returns "123456".
-                int num = str.Length - 6;
-                return str.Substring(num, str.Length - num);
+                int start = id.Length - 6;
+                return id.Substring(start, id.Length - start);
             }
         }
     }
