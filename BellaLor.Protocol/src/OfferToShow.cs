@@ -42,8 +42,7 @@ public sealed record OfferToShow
     }
     private string Money(decimal? amount)
     {
-        if (amount is not decimal cents) return "";
-        var value = cents;
+        if (amount is not decimal value) return "";
         var cur = Currency;
         // A null currency counts as USD. Other codes are prefixed, as in "EUR 9.99".
         string symbol = cur is "USD" or null ? "$" : cur + " ";
