@@ -166,12 +166,12 @@ public static class DeviceFilter
 		if (device.InfPath.Length == 0 && !device.IsUnknown)
 			reason |= ExclusionReason.NoInfAndNotUnknown;
 
-		var wasClassified = Classify(device);
+		var classification = Classify(device);
 
 		//Written back to the device so every reader sees the same value.
-		device.SubmissionType = ToPayloadValue(wasClassified).ToString();
+		device.SubmissionType = ToPayloadValue(classification).ToString();
 
-		if (wasClassified == SubmissionType.NotLoaded)
+		if (classification == SubmissionType.NotLoaded)
 			reason |= ExclusionReason.NotSubmittable;
 
 		//Synthesised entries are never excluded.
