@@ -53,7 +53,6 @@ public sealed record HardwareScanResponse
 
     private static DriverMatch ParseMatch(string block, string hmd5)
     {
-        TagReader r = new TagReader(block);
         string Text(string tag) => TagReader.ReadFrom(block, tag);
         // Missing or non-numeric counters become the fallback rather than failing the parse; for
         // example, an IDUPL of "abc" gives UploadId -1.
