@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 
@@ -63,7 +64,7 @@ public sealed class SupportClient
         try
         {
             using var response = await PostAsync("api/v1/support/send", message, ct).ConfigureAwait(false);
-            if ((int)response.StatusCode == 429)
+            if (response.StatusCode == HttpStatusCode.TooManyRequests)
                 return (null, Strings.Support_TooManyRequests);
             if (!response.IsSuccessStatusCode)
                 return (null, Strings.Support_NotAccepted);
