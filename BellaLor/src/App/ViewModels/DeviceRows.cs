@@ -14,7 +14,7 @@ internal static class DeviceRows
         {
             // Skip devices with no driver data, but keep ones flagged as driverless or with
             // problem code 22.
-            if(d.DriverVersion.Length==0&&d.InfPath.Length==0&&!d.HasNoDriver&&d.Problem!=22)continue;
+            if(d.DriverVersion.Length==0&&d.InfPath.Length==0&&!d.HasNoDriver&&d.Problem!=ConfigurationManager.CmProbDisabled)continue;
             DriverMatch? match=null;byHash?.TryGetValue(d.Hmd5,out match);
             var key=DeviceItemViewModel.GroupKey(d,match);
             if(groups.TryGetValue(key,out var g))g.Devices.Add(d);
