@@ -145,8 +145,8 @@ public partial class LicenceStoreDialog
 
 		// Centres on the owner's content rather than its outer frame, so the title bar and borders
 		// do not shift the result.
-		double width = owner.Content is FrameworkElement tray ? tray.ActualWidth : owner.ActualWidth;
-		double height = owner.Content is FrameworkElement trayContent ? trayContent.ActualHeight : owner.ActualHeight;
+		double width = owner.Content is FrameworkElement contentForWidth ? contentForWidth.ActualWidth : owner.ActualWidth;
+		double height = owner.Content is FrameworkElement contentForHeight ? contentForHeight.ActualHeight : owner.ActualHeight;
 
 		// PointToScreen gives device pixels, and Left/Top are in WPF units, so the point is
 		// converted before use.
