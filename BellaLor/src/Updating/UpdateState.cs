@@ -96,10 +96,10 @@ public static class UpdateState
     {
         try
         {
-            using RegistryKey? k = Registry.LocalMachine.OpenSubKey(
+            using RegistryKey? key = Registry.LocalMachine.OpenSubKey(
                 @"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\InProgress");
             // Only the key's presence is read; its values are not.
-            return k is not null;
+            return key is not null;
         }
         catch (Exception)
         {
