@@ -32,10 +32,9 @@ public static class UpdateLine
             return UpdateLineState.Ready;
         }
 
-        int failures = updater.ConsecutiveFailures;
         // Failures are tested before the activity text, so a failure count wins even while Doing
         // still mentions a download.
-        if (failures > 0)
+        if (updater.ConsecutiveFailures > 0)
         {
             return UpdateLineState.CouldNotDownload;
         }
