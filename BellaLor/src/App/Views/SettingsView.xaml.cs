@@ -231,11 +231,11 @@ public partial class SettingsView : UserControl
     private void ShowLastChecked()
     {
         AccountRefreshText.Text = Strings.SettingsView_AccountRefresh;
-        var entitlement = AccountStore.LoadEntitlement()?.CheckedUtc;
-        var per = AccountStore.LoadLicence()?.CheckedUtc;
+        var accountChecked = AccountStore.LoadEntitlement()?.CheckedUtc;
+        var licenceChecked = AccountStore.LoadLicence()?.CheckedUtc;
         // Takes the later of the two check times, or whichever one exists. With neither, the age
         // text is empty.
-        var latest = entitlement is null ? per : per is null ? entitlement : entitlement > per ? entitlement : per;
+        var latest = accountChecked is null ? licenceChecked : licenceChecked is null ? accountChecked : accountChecked > licenceChecked ? accountChecked : licenceChecked;
         AccountCheckedAge.Text = latest is { } at
             ? string.Format(Strings.SettingsView_AccountChecked, MainViewModel.DescribeMid(DateTime.UtcNow - at)) + "  ·  "
             : "";
