@@ -282,7 +282,7 @@ public sealed partial class DeviceItemViewModel : ObservableObject
     /// </summary>
     public DeviceCategory Category
     {
-        // Classes seen in real-world machines that the downstream iteration routed to "Other":
+        // Classes seen in real-world machines that would otherwise fall to "Other":
         // FIRMWARE, SOFTWAREDEVICE, SOFTWARECOMPONENT, SECURITYDEVICES, HDC →Storage, COMPUTER →System,
         // PORTS →Usb, MONITOR →Display, HIDCLASS →Input.
         get => Device.ClassDev.ToUpperInvariant() switch
