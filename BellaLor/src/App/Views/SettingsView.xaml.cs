@@ -104,8 +104,7 @@ public partial class SettingsView : UserControl
     {
         // When the partner purchase path handles the click, the store dialog is not shown.
         if (PartnerDoors.OpenPurchaseInstead("settings")) return;    
-        var window = new LicenceStoreDialog("settings") { Owner = Window.GetWindow(this) };
-        window.ShowDialog();
+        new LicenceStoreDialog("settings") { Owner = Window.GetWindow(this) }.ShowDialog();
     }
 
     private void SignIn_Click(object sender, RoutedEventArgs e)
