@@ -129,13 +129,13 @@ public sealed class SupportRequestStore
         lock (Gate)
         {
             var all = Load();
-            var t = all.FirstOrDefault(r => r.Id == id);
-            if (t == null)
+            var request = all.FirstOrDefault(r => r.Id == id);
+            if (request == null)
             {
                 return;
             }
 
-            t.SeenMessages = t.TotalMessages;
+            request.SeenMessages = request.TotalMessages;
             Save(all);
         }
     }
@@ -147,18 +147,18 @@ public sealed class SupportRequestStore
         lock (Gate)
         {
             var all = Load();
-            var t = all.FirstOrDefault(r => r.Id == id);
-            if (t == null)
+            var request = all.FirstOrDefault(r => r.Id == id);
+            if (request == null)
             {
                 return;
             }
 
             // Adding one here, and again when the server returns the reply, works out because
             // Update sets TotalMessages from the server and leaves SeenMessages as is.
-            t.TotalMessages++;
-            t.SeenMessages = t.TotalMessages;
-            t.State = SupportState.AwaitingUs;
-            t.UpdatedUtc = DateTime.UtcNow;
+            request.TotalMessages++;
+            request.SeenMessages = request.TotalMessages;
+            request.State = SupportState.AwaitingUs;
+            request.UpdatedUtc = DateTime.UtcNow;
             Save(all);
         }
     }
