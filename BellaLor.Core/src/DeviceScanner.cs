@@ -294,9 +294,9 @@ public sealed class DeviceScanner
         // later is not seen by this process.
         return InBoxInfCache.GetOrAdd(infName, name =>
         {
-            string status = Path.Combine(
+            string path = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.Windows), "INF", name);
-            return File.Exists(status);
+            return File.Exists(path);
         });
     }
 
