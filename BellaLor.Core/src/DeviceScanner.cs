@@ -439,14 +439,3 @@ public sealed class DeviceScanner
         return Encoding.Unicode.GetString(raw).Split('\0', StringSplitOptions.RemoveEmptyEntries);
     }
 }
-
-internal sealed class Win32Exception : System.ComponentModel.Win32Exception
-{
-    /// <summary>
-    /// Captures the last Win32 error when constructed, so it must be created right after the
-    /// failing call.
-    /// </summary>
-    public Win32Exception() : base(Marshal.GetLastWin32Error())
-    {
-    }
-}
