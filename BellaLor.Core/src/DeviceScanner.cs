@@ -349,8 +349,8 @@ public sealed class DeviceScanner
         // With status bit 0x400 and problem 28 this gives (28, 0); without that bit it gives (0,
         // 28).
         return (status & DN_HAS_PROBLEM) != 0
-            ? ((long)problem, 0)
-            : (0, (long)problem);
+            ? (problem, 0)
+            : (0, problem);
     }
 
     /// <summary>
