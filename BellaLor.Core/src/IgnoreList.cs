@@ -84,8 +84,7 @@ public sealed class IgnoreList
         // A value of the wrong kind or one that is absent reads as no records rather than failing.
         foreach (var record in key.GetValue("Versions") as string[] ?? [])
         {
-            var entry = ParseVersion(record);
-            if (entry is { } parsed)
+            if (ParseVersion(record) is { } parsed)
             {
                 // When a key repeats, the later record replaces the earlier one, so duplicates in
                 // the registry load as a single entry.
@@ -95,8 +94,7 @@ public sealed class IgnoreList
 
         foreach (var record in key.GetValue("Devices") as string[] ?? [])
         {
-            var entry = ParseDevice(record);
-            if (entry is { } parsed)
+            if (ParseDevice(record) is { } parsed)
             {
                 this._devices[parsed.Hmd5] = parsed;
             }
