@@ -227,16 +227,16 @@ public sealed class IgnoreList
         }
 
         // The shape written before names were recorded.
-        var legacy = (record ?? "").IndexOf('|', StringComparison.Ordinal);
+        var bar = (record ?? "").IndexOf('|', StringComparison.Ordinal);
         // No bar, or a bar in first place (an empty HMD5), rejects the record.
-        if (legacy <= 0)
+        if (bar <= 0)
         {
             return null;
         }
 
         // The split is at the first bar, so a version containing a bar stays whole. Legacy records
         // load with no name until the next save rewrites them in the tab form.
-        return new IgnoredEntry((record ?? "").Substring(0, legacy), (record ?? "").Substring(legacy + 1), "");
+        return new IgnoredEntry((record ?? "").Substring(0, bar), (record ?? "").Substring(bar + 1), "");
     }
 
     private static IgnoredEntry? ParseDevice(string? record)
