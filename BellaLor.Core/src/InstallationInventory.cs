@@ -132,10 +132,10 @@ public static class InstallationInventory
         foreach (var view in new[] { RegistryView.Registry32, RegistryView.Registry64 })
         {
             using var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view);
-            using var share = hklm.OpenSubKey(@"SOFTWARE\SolleTro\BellaLorNet");
+            using var key = hklm.OpenSubKey(@"SOFTWARE\SolleTro\BellaLorNet");
             // A value that is not a string, or is only whitespace, counts as no record.
             // Surrounding spaces are removed before the value is returned.
-            if (share?.GetValue("InstallFolder") is string f && f.Trim().Length > 0) return f.Trim();
+            if (key?.GetValue("InstallFolder") is string f && f.Trim().Length > 0) return f.Trim();
         }
         return null;
     }
