@@ -216,24 +216,24 @@ public static class MachineDescription
     /// </summary>
     public static string? Shorten(string? processorName)
     {
-        var p = (processorName ?? "").Trim();
-        if (p.Length == 0) return null;
-        p = Decoration.Replace(p, "");
-        int at = p.IndexOf('@');
+        var name = (processorName ?? "").Trim();
+        if (name.Length == 0) return null;
+        name = Decoration.Replace(name, "");
+        int at = name.IndexOf('@');
         // Requires at > 0: a name that starts with "@" is left whole, so it is not cut down to
         // nothing.
-        if (at > 0) p = p[..at];
-        int with = p.IndexOf(" with ", StringComparison.OrdinalIgnoreCase);
+        if (at > 0) name = name[..at];
+        int with = name.IndexOf(" with ", StringComparison.OrdinalIgnoreCase);
         // Drops suffixes such as "with Radeon Graphics". The same at > 0 rule applies, so a
         // leading " with " is left alone.
-        if (with > 0) p = p[..with];
+        if (with > 0) name = name[..with];
         // The order of these steps matters. Decorations and clock speed go first, so the anchors
         // in Generation and Trailing can match the start and end of what remains.
-        p = Generation.Replace(p, "");
-        p = Trailing.Replace(p, "");
-        p = Middle.Replace(p, " ");
+        name = Generation.Replace(name, "");
+        name = Trailing.Replace(name, "");
+        name = Middle.Replace(name, " ");
         // Any runs of spaces left where text was removed are collapsed into one.
-        p = System.Text.RegularExpressions.Regex.Replace(p, @"\s{2,}", " ").Trim();
-        return p.Length == 0 ? null : p;
+        name = System.Text.RegularExpressions.Regex.Replace(name, @"\s{2,}", " ").Trim();
+        return name.Length == 0 ? null : name;
     }
 }
