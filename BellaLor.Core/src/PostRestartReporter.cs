@@ -157,7 +157,7 @@ public static class PostRestartReporter
     {
         // Code 22 is allowed through along with 0, so a device with that code is still judged on
         // its version.
-        if (device.Problem is not (0 or 22))
+        if (device.Problem is not (0 or ScannedDevice.Disabled))
             return InstallResult.InstalledButFaulty;
 
         // No version to compare: trust the problem code
