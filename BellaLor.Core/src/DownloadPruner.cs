@@ -73,8 +73,7 @@ public static class DownloadPruner
             }
 
             // Subfolders are never entered.
-            IEnumerable<string> files = Directory.EnumerateFiles(folder, "*", SearchOption.TopDirectoryOnly);
-            foreach (string path in files)
+            foreach (string path in Directory.EnumerateFiles(folder, "*", SearchOption.TopDirectoryOnly))
             {
                 // Files that are neither packages nor partials are never touched.
                 if (AgeLimitFor(path) is not { } limit)
