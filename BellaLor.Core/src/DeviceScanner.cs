@@ -294,9 +294,9 @@ public sealed class DeviceScanner
         // later is not seen by this process.
         return InBoxInfCache.GetOrAdd(infName, name =>
         {
-            string status = Path.Combine(
+            string path = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.Windows), "INF", name);
-            return File.Exists(status);
+            return File.Exists(path);
         });
     }
 
@@ -349,8 +349,8 @@ public sealed class DeviceScanner
         // With status bit 0x400 and problem 28 this gives (28, 0); without that bit it gives (0,
         // 28).
         return (status & DN_HAS_PROBLEM) != 0
-            ? ((long)problem, 0)
-            : (0, (long)problem);
+            ? (problem, 0)
+            : (0, problem);
     }
 
     /// <summary>
@@ -437,16 +437,5 @@ public sealed class DeviceScanner
 
         // REG_MULTI_SZ: NUL-separated strings with a final empty one.
         return Encoding.Unicode.GetString(raw).Split('\0', StringSplitOptions.RemoveEmptyEntries);
-    }
-}
-
-internal sealed class Win32Exception : System.ComponentModel.Win32Exception
-{
-    /// <summary>
-    /// Captures the last Win32 error when constructed, so it must be created right after the
-    /// failing call.
-    /// </summary>
-    public Win32Exception() : base(Marshal.GetLastWin32Error())
-    {
     }
 }

@@ -84,8 +84,7 @@ public sealed class IgnoreList
         // A value of the wrong kind or one that is absent reads as no records rather than failing.
         foreach (var record in key.GetValue("Versions") as string[] ?? [])
         {
-            var entry = ParseVersion(record);
-            if (entry is { } parsed)
+            if (ParseVersion(record) is { } parsed)
             {
                 // When a key repeats, the later record replaces the earlier one, so duplicates in
                 // the registry load as a single entry.
@@ -95,8 +94,7 @@ public sealed class IgnoreList
 
         foreach (var record in key.GetValue("Devices") as string[] ?? [])
         {
-            var entry = ParseDevice(record);
-            if (entry is { } parsed)
+            if (ParseDevice(record) is { } parsed)
             {
                 this._devices[parsed.Hmd5] = parsed;
             }
@@ -229,16 +227,16 @@ public sealed class IgnoreList
         }
 
         // The shape written before names were recorded.
-        var legacy = (record ?? "").IndexOf('|', StringComparison.Ordinal);
+        var bar = (record ?? "").IndexOf('|', StringComparison.Ordinal);
         // No bar, or a bar in first place (an empty HMD5), rejects the record.
-        if (legacy <= 0)
+        if (bar <= 0)
         {
             return null;
         }
 
         // The split is at the first bar, so a version containing a bar stays whole. Legacy records
         // load with no name until the next save rewrites them in the tab form.
-        return new IgnoredEntry((record ?? "").Substring(0, legacy), (record ?? "").Substring(legacy + 1), "");
+        return new IgnoredEntry((record ?? "").Substring(0, bar), (record ?? "").Substring(bar + 1), "");
     }
 
     private static IgnoredEntry? ParseDevice(string? record)
