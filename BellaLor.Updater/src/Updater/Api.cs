@@ -181,7 +181,7 @@ internal sealed class Api
     /// </summary>
     internal async Task<Fetched> DownloadAsync(string fileName, string toPath, long expectedBytes)
     {
-        long from = 0;
+        long from;
 
         var clock = Stopwatch.StartNew();
         // startedFrom is kept apart from from so the note can report how much this run added.
