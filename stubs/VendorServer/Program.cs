@@ -1,4 +1,4 @@
-// Stand-in for the maker's servers: the endpoint map for every call the clients in 002, 004 and 007 make, answered from data/.
+// Stand-in for the maker's servers: the endpoint map for every call the clients in BellaLor.Protocol, BellaLor.Core and BellaLor.Updater make, answered from data/.
 using System.Globalization;
 using System.Reflection;
 using System.Security.Cryptography;
